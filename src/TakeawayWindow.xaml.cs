@@ -34,7 +34,6 @@ namespace Plugins
 		private int delivery_time;
 		private System.Windows.Threading.DispatcherTimer timer = null;
 		private string access_token;
-		public Takeaway tasiyici;
 		private string customer_name_mapping = "";
 		private string default_portion = "Normal";
 		private int samba_baglanti = 0;
