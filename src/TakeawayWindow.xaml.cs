@@ -139,13 +139,6 @@ namespace Plugins
 		{
 			try
 			{
-				InitializeComponent();
-				toplabel.Text = "Takeaway Integration for SambaPOS " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-				AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-				TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
-				Application.Current.DispatcherUnhandledException += DispatcherUnhandledException;
-				Telemetry.TrackEvent("Application started");
-
 				#region Database Connection
 				var xmlDoc = new XmlDocument();
 				// The point-of-sale connection string is the text of the ConnectionString node in
@@ -156,6 +149,13 @@ namespace Plugins
 				string sambadb_connection_string = connectionStringNode.InnerText;
 				Application.Current.Properties["connection_string"] = sambadb_connection_string;
 				#endregion
+
+				InitializeComponent();
+				toplabel.Text = "Takeaway Integration for SambaPOS " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+				AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+				TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+				Application.Current.DispatcherUnhandledException += DispatcherUnhandledException;
+				Telemetry.TrackEvent("Application started");
 
 				#region check_and_create_samba_database_settings
 				if (takeaway_username.Text != "" && takeaway_password.Text != "")
