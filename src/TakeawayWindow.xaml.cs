@@ -743,9 +743,8 @@ namespace Plugins
 								db_controls.sambaurunisimduzelt(item.name);
 
 								#region add to products table
-								// urunvarmi returns true whenever the getProduct request comes
-								// back without an exception, whatever the response says. A product
-								// is only created here when that request throws.
+								// urunvarmi returns true when getProduct answers with a product. A
+								// product that the point-of-sale does not have is created here.
 								if (urunvarmi(item.name) == false)
 								{
 									try
@@ -1437,7 +1436,11 @@ namespace Plugins
 				client.Headers.Add("Authorization", "Bearer " + access_token);
 				client.Headers[HttpRequestHeader.ContentType] = "application/json";
 				var sonuc = client.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
-				return true;
+
+				JObject json = JObject.Parse(sonuc);
+				JToken check = json["data"]["getProduct"];
+				// The product exists when data.getProduct is not null.
+				return check != null && check.Type != JTokenType.Null;
 				#endregion 
 			}
 			catch (Exception ex1)
