@@ -95,8 +95,7 @@ namespace Plugins
         // entity field creator
         void entityFieldCreator(int entityid)
         {
-            // These settings only supply the names checked for existence. The phone setting is
-            // read but no field is created for it.
+            // Each setting names a custom field that musteriac and musteriguncelle fill.
             string customernamefield = Settings.Default.customername_field.ToString();
             string companynamefield = Settings.Default.companyname_field.ToString();
             string streetfield = Settings.Default.street_field.ToString();
@@ -113,32 +112,34 @@ namespace Plugins
                 {
                     sqlConnection.Open();
                     // The insert is skipped whenever any row, for any entity type, already has the
-                    // name held in the setting, so running this again adds no duplicate. The name
-                    // actually inserted is the fixed literal, and only the setting's value is
-                    // checked.
-                    string sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",'Name',0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
+                    // name held in the setting, so running this again adds no duplicate.
+                    string sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     SqlCommand command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", customernamefield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",'CompanyName',0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
+                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", companynamefield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",'Street',0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
+                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", streetfield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",'PostalCode',0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
+                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", postalcodefield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",'City',0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
+                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", cityfield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",'Extra',0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
+                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", extrafield);
+                    command.ExecuteNonQuery();
+                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
+                    command = new SqlCommand(sql, sqlConnection);
+                    command.Parameters.AddWithValue("@field", phonefield);
                     command.ExecuteNonQuery();
                 }
                 catch
