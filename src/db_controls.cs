@@ -559,6 +559,57 @@ namespace Plugins
             }
         }
 
+        // PRODUCT TABLE GENERATE
+        void product_table_generate()
+        {
+            string connectionstring = Application.Current.Properties["connection_string"].ToString();
+            // The menu import's mapping of online product ids to point-of-sale product ids, as
+            // urunekle writes it.
+            string sql = "CREATE TABLE[dbo].[in_takeaway_products] ([online_id] [int] NULL,[samba_id] [int] NULL,[name] [nvarchar] (250) NULL,[price] [nvarchar] (50) NULL) ON[PRIMARY]";
+            using (SqlConnection sqlConnection = new SqlConnection(connectionstring))
+            {
+
+                try
+                {
+                    sqlConnection.Open();
+                    using (SqlCommand command = new SqlCommand(sql, sqlConnection))
+                    {
+                        command.ExecuteNonQuery();
+                    }
+                    sqlConnection.Close();
+                }
+                catch
+                {
+                    sqlConnection.Close();
+                }
+            }
+        }
+
+        // PORTION TABLE GENERATE
+        void portion_table_generate()
+        {
+            string connectionstring = Application.Current.Properties["connection_string"].ToString();
+            // The portions of the imported products, as porsiyonekle writes them.
+            string sql = "CREATE TABLE[dbo].[in_takeaway_portions] ([online_id] [int] NULL,[samba_id] [int] NULL,[online_item_id] [int] NULL,[name] [nvarchar] (250) NULL,[price] [nvarchar] (50) NULL) ON[PRIMARY]";
+            using (SqlConnection sqlConnection = new SqlConnection(connectionstring))
+            {
+
+                try
+                {
+                    sqlConnection.Open();
+                    using (SqlCommand command = new SqlCommand(sql, sqlConnection))
+                    {
+                        command.ExecuteNonQuery();
+                    }
+                    sqlConnection.Close();
+                }
+                catch
+                {
+                    sqlConnection.Close();
+                }
+            }
+        }
+
         // ORDER INSERT
         public int orderekle(string order_id, string restaurantId, string orderKey, string publicReference, string platform, string orderDate, string orderType, string requestedDeliveryTime, string courier, decimal deliveryCosts, decimal totalPrice, decimal totalDiscount, string isPaid, string paymentMethod, string customer_name, string customer_companyName, string customer_phoneNumber, string customer_street, string customer_streetNumber, string customer_postalCode, string customer_city, string customer_extraAddressInfo,string paysWith, string remark)
         {
@@ -734,6 +785,10 @@ namespace Plugins
             }
             if (!IsTableExisting("in_takeaway_order_product_sidedishes"))
                 order_product_sidedish_table_generate();
+            if (!IsTableExisting("in_takeaway_products"))
+                product_table_generate();
+            if (!IsTableExisting("in_takeaway_portions"))
+                portion_table_generate();
 
             // uygun varlığı bul
             short entityid = findEntityType(Settings.Default.varlik.ToString());
