@@ -112,32 +112,27 @@ namespace Plugins
                 {
                     sqlConnection.Open();
                     // The insert is skipped whenever any row, for any entity type, already has the
-                    // name held in the setting, so running this again adds no duplicate.
+                    // name held in the setting, so running this again adds no duplicate. The one
+                    // statement serves every field, each with its own @field.
                     string sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     SqlCommand command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", customernamefield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", companynamefield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", streetfield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", postalcodefield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", cityfield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", extrafield);
                     command.ExecuteNonQuery();
-                    sql = "insert into EntityCustomFields (EntityTypeId,Name,FieldType,Hidden,MaskType) select " + entityid.ToString() + ",@field,0,0,0 WHERE NOT EXISTS (Select Name from EntityCustomFields WHERE Name=@field)";
                     command = new SqlCommand(sql, sqlConnection);
                     command.Parameters.AddWithValue("@field", phonefield);
                     command.ExecuteNonQuery();
