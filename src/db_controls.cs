@@ -554,38 +554,10 @@ namespace Plugins
             }
         }
 
-        // PRODUCT TABLE GENERATE
-        void product_table_generate()
+        // TABLE GENERATE
+        void table_generate(string sql)
         {
             string connectionstring = Application.Current.Properties["connection_string"].ToString();
-            // The menu import's mapping of online product ids to point-of-sale product ids, as
-            // urunekle writes it.
-            string sql = "CREATE TABLE[dbo].[in_takeaway_products] ([online_id] [int] NULL,[samba_id] [int] NULL,[name] [nvarchar] (250) NULL,[price] [nvarchar] (50) NULL) ON[PRIMARY]";
-            using (SqlConnection sqlConnection = new SqlConnection(connectionstring))
-            {
-
-                try
-                {
-                    sqlConnection.Open();
-                    using (SqlCommand command = new SqlCommand(sql, sqlConnection))
-                    {
-                        command.ExecuteNonQuery();
-                    }
-                    sqlConnection.Close();
-                }
-                catch
-                {
-                    sqlConnection.Close();
-                }
-            }
-        }
-
-        // PORTION TABLE GENERATE
-        void portion_table_generate()
-        {
-            string connectionstring = Application.Current.Properties["connection_string"].ToString();
-            // The portions of the imported products, as porsiyonekle writes them.
-            string sql = "CREATE TABLE[dbo].[in_takeaway_portions] ([online_id] [int] NULL,[samba_id] [int] NULL,[online_item_id] [int] NULL,[name] [nvarchar] (250) NULL,[price] [nvarchar] (50) NULL) ON[PRIMARY]";
             using (SqlConnection sqlConnection = new SqlConnection(connectionstring))
             {
 
@@ -780,10 +752,11 @@ namespace Plugins
             }
             if (!IsTableExisting("in_takeaway_order_product_sidedishes"))
                 order_product_sidedish_table_generate();
+            // The menu import's product mapping, as urunekle and porsiyonekle write it.
             if (!IsTableExisting("in_takeaway_products"))
-                product_table_generate();
+                table_generate("CREATE TABLE[dbo].[in_takeaway_products] ([online_id] [int] NULL,[samba_id] [int] NULL,[name] [nvarchar] (250) NULL,[price] [nvarchar] (50) NULL) ON[PRIMARY]");
             if (!IsTableExisting("in_takeaway_portions"))
-                portion_table_generate();
+                table_generate("CREATE TABLE[dbo].[in_takeaway_portions] ([online_id] [int] NULL,[samba_id] [int] NULL,[online_item_id] [int] NULL,[name] [nvarchar] (250) NULL,[price] [nvarchar] (50) NULL) ON[PRIMARY]");
 
             // uygun varlığı bul
             short entityid = findEntityType(Settings.Default.varlik.ToString());
