@@ -2199,30 +2199,30 @@ namespace Plugins
 
 					using (SqlCommand comm = new SqlCommand(sambadb_cmdText, conn))
 					{
-						comm.Parameters.AddWithValue("order_id", order_id);
-						comm.Parameters.AddWithValue("restaurantId", restaurantId);
-						comm.Parameters.AddWithValue("orderKey", orderKey);
-						comm.Parameters.AddWithValue("publicReference", publicReference);
-						comm.Parameters.AddWithValue("platform", platform);
-						comm.Parameters.AddWithValue("orderDate", orderDate);
-						comm.Parameters.AddWithValue("orderType", orderType);
-						comm.Parameters.AddWithValue("requestedDeliveryTime", requestedDeliveryTime);
-						comm.Parameters.AddWithValue("courier", courier);
+						comm.Parameters.AddWithValue("order_id", (object)order_id ?? DBNull.Value);
+						comm.Parameters.AddWithValue("restaurantId", (object)restaurantId ?? DBNull.Value);
+						comm.Parameters.AddWithValue("orderKey", (object)orderKey ?? DBNull.Value);
+						comm.Parameters.AddWithValue("publicReference", (object)publicReference ?? DBNull.Value);
+						comm.Parameters.AddWithValue("platform", (object)platform ?? DBNull.Value);
+						comm.Parameters.AddWithValue("orderDate", (object)orderDate ?? DBNull.Value);
+						comm.Parameters.AddWithValue("orderType", (object)orderType ?? DBNull.Value);
+						comm.Parameters.AddWithValue("requestedDeliveryTime", (object)requestedDeliveryTime ?? DBNull.Value);
+						comm.Parameters.AddWithValue("courier", (object)courier ?? DBNull.Value);
 						comm.Parameters.AddWithValue("deliveryCosts", deliveryCosts);
 						comm.Parameters.AddWithValue("totalPrice", totalPrice);
 						comm.Parameters.AddWithValue("totalDiscount", totalDiscount);
-						comm.Parameters.AddWithValue("isPaid", isPaid);
-						comm.Parameters.AddWithValue("paysWith", paysWith);
-						comm.Parameters.AddWithValue("remark", remark);
-						comm.Parameters.AddWithValue("paymentMethod", paymentMethod);
-						comm.Parameters.AddWithValue("customer_name", customer_name);
-						comm.Parameters.AddWithValue("customer_companyName", customer_companyName);
-						comm.Parameters.AddWithValue("customer_phoneNumber", customer_phoneNumber);
-						comm.Parameters.AddWithValue("customer_street", customer_street);
-						comm.Parameters.AddWithValue("customer_streetNumber", customer_streetNumber);
-						comm.Parameters.AddWithValue("customer_postalCode", customer_postalCode);
-						comm.Parameters.AddWithValue("customer_city", customer_city);
-						comm.Parameters.AddWithValue("customer_extraAddressInfo", customer_extraAddressInfo);
+						comm.Parameters.AddWithValue("isPaid", (object)isPaid ?? DBNull.Value);
+						comm.Parameters.AddWithValue("paysWith", (object)paysWith ?? DBNull.Value);
+						comm.Parameters.AddWithValue("remark", (object)remark ?? DBNull.Value);
+						comm.Parameters.AddWithValue("paymentMethod", (object)paymentMethod ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_name", (object)customer_name ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_companyName", (object)customer_companyName ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_phoneNumber", (object)customer_phoneNumber ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_street", (object)customer_street ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_streetNumber", (object)customer_streetNumber ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_postalCode", (object)customer_postalCode ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_city", (object)customer_city ?? DBNull.Value);
+						comm.Parameters.AddWithValue("customer_extraAddressInfo", (object)customer_extraAddressInfo ?? DBNull.Value);
 						// The cast to int expects the id column to be int. On any error the method
 						// returns 0.
 						returndeger = (int)comm.ExecuteScalar();

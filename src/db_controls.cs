@@ -646,7 +646,7 @@ namespace Plugins
                     {
                         command.Parameters.AddWithValue("order_id", order_id);
                         command.Parameters.AddWithValue("name", name);
-                        command.Parameters.AddWithValue("category", category);
+                        command.Parameters.AddWithValue("category", (object)category ?? DBNull.Value);
                         command.Parameters.AddWithValue("count", count);
                         command.Parameters.AddWithValue("price", price);
                         command.Parameters.AddWithValue("remark", remark);
