@@ -240,8 +240,8 @@ namespace Plugins
 				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(Application.Current.Properties["mesaj_sunucu"].ToString() + "/login");
 				httpWebRequest.ContentType = "application/x-www-form-urlencoded";
 				httpWebRequest.Method = "GET";
-				var response = (HttpWebResponse)httpWebRequest.GetResponse();
-				return true;
+				using (var response = (HttpWebResponse)httpWebRequest.GetResponse())
+					return true;
 			}
 			catch
 			{
