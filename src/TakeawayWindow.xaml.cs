@@ -366,6 +366,9 @@ namespace Plugins
 
 								string remarktemp = item.remark;
 
+								if (string.IsNullOrEmpty(remarktemp))
+									remarktemp = "";
+
 								// Remove white space
 								remarktemp = remarktemp.Replace("\n", String.Empty);
 								remarktemp = remarktemp.Replace("\r", String.Empty);
