@@ -657,453 +657,463 @@ namespace Plugins
 							Telemetry.TrackEvent("New Order");
 							#endregion
 
-							#region refresh_samba_grid
-							sambadb_connection_string = Application.Current.Properties["connection_string"].ToString();
-							sambadb_sqlConnection = new SqlConnection(sambadb_connection_string);
-							sambadb_cmdText = "select top 100 * from in_takeaway_orders order by id desc";
-							sambadb_sqlCommand = new SqlCommand(sambadb_cmdText, sambadb_sqlConnection);
-							sambadb_sda = new SqlDataAdapter(sambadb_sqlCommand);
-							sambadb_dt = new DataTable("in_takeaway_orders");
-							sambadb_sda.Fill(sambadb_dt);
-							order_grid.ItemsSource = sambadb_dt.DefaultView;
-							#endregion
-
-							#region add_customer_to_samba_pos
-
-							// The entity name depends on the mapping setting. For name "Jan" and
-							// phone "+31612345678": "Name + Phone" gives Jan-31612345678, "Name"
-							// gives Jan, and "Phone" gives 31612345678. Any other value falls back
-							// to Name + Phone. musterivarmi, musteriac and musteriguncelle build
-							// the same name, so all four must stay in step.
-							if (musterivarmi(siparisler_musteri.name, siparisler_musteri.phoneNumber) == false)
+							// A step that fails once the ticket exists is logged, and the order is still
+							// recorded and its ticket closed, so the next poll does not create it again.
+							try
 							{
-								musteriac(siparisler_musteri.name, siparisler_musteri.phoneNumber, siparisler_musteri.street, siparisler_musteri.streetNumber, siparisler_musteri.postalCode, siparisler_musteri.companyName, siparisler_musteri.city, siparisler_musteri.extraAddressInfo);
-								string musteritelefon = siparisler_musteri.phoneNumber.Replace("+", "");
-								// The result is used later as the entity name that the ticket is
-								// attached to.
-								sonuc = siparisler_musteri.name + "-" + musteritelefon;
-								if (customer_name_mapping == "Name + Phone")
-								{
-									sonuc = siparisler_musteri.name + "-" + musteritelefon;
-								}
-								if (customer_name_mapping == "Name")
-								{
-									sonuc = siparisler_musteri.name;
-								}
-								if (customer_name_mapping == "Phone")
-								{
-									sonuc = musteritelefon;
-								}
-							}
-							else
-							{
-								musteriguncelle(siparisler_musteri.name, siparisler_musteri.phoneNumber, siparisler_musteri.street, siparisler_musteri.streetNumber, siparisler_musteri.postalCode, siparisler_musteri.companyName, siparisler_musteri.city, siparisler_musteri.extraAddressInfo);
-								string musteritelefon = siparisler_musteri.phoneNumber.Replace("+", "");
-								sonuc = siparisler_musteri.name + "-" + musteritelefon;
-								if (customer_name_mapping == "Name + Phone")
-								{
-									sonuc = siparisler_musteri.name + "-" + musteritelefon;
-								}
-								if (customer_name_mapping == "Name")
-								{
-									sonuc = siparisler_musteri.name;
-								}
-								if (customer_name_mapping == "Phone")
-								{
-									sonuc = musteritelefon;
-								}
-							}
-
-							#endregion
-
-							#region add delivery fee
-
-							WebClient client20 = new WebClient();
-							client20.Encoding = System.Text.Encoding.UTF8;
-							// decimal.ToString follows the current culture and may write 2,50.
-							// Replacing the comma gives 2.50, which is valid as a bare GraphQL
-							// number.
-							string deliveryfee = siparisler.deliveryCosts.ToString();
-							deliveryfee = deliveryfee.Replace(",", ".");
-							var values = new Dictionary<string, string>
-							{
-								{ "query", "mutation m {addCalculationToTerminalTicket(terminalId:\"" + terminal_id + "\",calculationName:\"" + samba_delivery.Text + "\",amount:" + deliveryfee + "){id}}"},
-							};
-							if (debugmode.Text == "Logging")
-								db_controls.logging("mutation m {addCalculationToTicket(terminalId:\"" + terminal_id + "\",calculationName:\"" + samba_tip.Text + "\",amount:" + siparisler.deliveryCosts.ToString() + "){id}}");
-							client20.Headers.Add("Authorization", "Bearer " + access_token);
-							client20.Headers[HttpRequestHeader.ContentType] = "application/json";
-							var urun20 = client20.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
-							#endregion
-
-							#region add products
-							int i = 0;
-							foreach (var item in siparisler_urunler)
-							{
-
-								// Called with each product name before the product is looked up
-								// and added.
-								db_controls.sambaurunisimduzelt(item.name);
-
-								#region add to products table
-								// urunvarmi returns true when getProduct answers with a product. A
-								// product that the point-of-sale does not have is created here.
-								if (urunvarmi(item.name) == false)
-								{
-									try
-									{
-										WebClient client1 = new WebClient();
-										client1.Encoding = System.Text.Encoding.UTF8;
-										string fiyat = item.price.ToString();
-										fiyat = fiyat.ToString().Replace(",", ".");
-										// A product created here gets one portion, named after the
-										// default portion, at the order's price and with
-										// multiplier 1.
-										values = new Dictionary<string, string>
-										{
-											{ "query", "mutation m {addProduct (name:\"" + GraphQLText(item.name) + "\",groupCode:\"" + GraphQLText(item.category) + "\",portions:[{name:\"" + default_portion + "\",price:" + GraphQLNumber(fiyat) + ",multiplier: 1}]){id,portions{id}}}"},
-										};
-										client1.Headers.Add("Authorization", "Bearer " + access_token);
-										client1.Headers[HttpRequestHeader.ContentType] = "application/json";
-										var urun = client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
-
-										JObject json_tiket1 = JObject.Parse(urun);
-
-										dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
-										int product_id = data_tiket1.GetValue("id");
-										db_controls.postrefresh(access_token);
-									}
-									catch (Exception urun_add_error)
-									{
-										Console.WriteLine(urun_add_error.Message);
-									}
-								}
+								#region refresh_samba_grid
+								sambadb_connection_string = Application.Current.Properties["connection_string"].ToString();
+								sambadb_sqlConnection = new SqlConnection(sambadb_connection_string);
+								sambadb_cmdText = "select top 100 * from in_takeaway_orders order by id desc";
+								sambadb_sqlCommand = new SqlCommand(sambadb_cmdText, sambadb_sqlConnection);
+								sambadb_sda = new SqlDataAdapter(sambadb_sqlCommand);
+								sambadb_dt = new DataTable("in_takeaway_orders");
+								sambadb_sda.Fill(sambadb_dt);
+								order_grid.ItemsSource = sambadb_dt.DefaultView;
 								#endregion
 
-								#region add product to ticket
+								#region add_customer_to_samba_pos
 
-								try
+								// The entity name depends on the mapping setting. For name "Jan" and
+								// phone "+31612345678": "Name + Phone" gives Jan-31612345678, "Name"
+								// gives Jan, and "Phone" gives 31612345678. Any other value falls back
+								// to Name + Phone. musterivarmi, musteriac and musteriguncelle build
+								// the same name, so all four must stay in step.
+								if (musterivarmi(siparisler_musteri.name, siparisler_musteri.phoneNumber) == false)
+								{
+									musteriac(siparisler_musteri.name, siparisler_musteri.phoneNumber, siparisler_musteri.street, siparisler_musteri.streetNumber, siparisler_musteri.postalCode, siparisler_musteri.companyName, siparisler_musteri.city, siparisler_musteri.extraAddressInfo);
+									string musteritelefon = siparisler_musteri.phoneNumber.Replace("+", "");
+									// The result is used later as the entity name that the ticket is
+									// attached to.
+									sonuc = siparisler_musteri.name + "-" + musteritelefon;
+									if (customer_name_mapping == "Name + Phone")
+									{
+										sonuc = siparisler_musteri.name + "-" + musteritelefon;
+									}
+									if (customer_name_mapping == "Name")
+									{
+										sonuc = siparisler_musteri.name;
+									}
+									if (customer_name_mapping == "Phone")
+									{
+										sonuc = musteritelefon;
+									}
+								}
+								else
+								{
+									musteriguncelle(siparisler_musteri.name, siparisler_musteri.phoneNumber, siparisler_musteri.street, siparisler_musteri.streetNumber, siparisler_musteri.postalCode, siparisler_musteri.companyName, siparisler_musteri.city, siparisler_musteri.extraAddressInfo);
+									string musteritelefon = siparisler_musteri.phoneNumber.Replace("+", "");
+									sonuc = siparisler_musteri.name + "-" + musteritelefon;
+									if (customer_name_mapping == "Name + Phone")
+									{
+										sonuc = siparisler_musteri.name + "-" + musteritelefon;
+									}
+									if (customer_name_mapping == "Name")
+									{
+										sonuc = siparisler_musteri.name;
+									}
+									if (customer_name_mapping == "Phone")
+									{
+										sonuc = musteritelefon;
+									}
+								}
+
+								#endregion
+
+								#region add delivery fee
+
+								WebClient client20 = new WebClient();
+								client20.Encoding = System.Text.Encoding.UTF8;
+								// decimal.ToString follows the current culture and may write 2,50.
+								// Replacing the comma gives 2.50, which is valid as a bare GraphQL
+								// number.
+								string deliveryfee = siparisler.deliveryCosts.ToString();
+								deliveryfee = deliveryfee.Replace(",", ".");
+								var values = new Dictionary<string, string>
+								{
+									{ "query", "mutation m {addCalculationToTerminalTicket(terminalId:\"" + terminal_id + "\",calculationName:\"" + samba_delivery.Text + "\",amount:" + deliveryfee + "){id}}"},
+								};
+								if (debugmode.Text == "Logging")
+									db_controls.logging("mutation m {addCalculationToTicket(terminalId:\"" + terminal_id + "\",calculationName:\"" + samba_tip.Text + "\",amount:" + siparisler.deliveryCosts.ToString() + "){id}}");
+								client20.Headers.Add("Authorization", "Bearer " + access_token);
+								client20.Headers[HttpRequestHeader.ContentType] = "application/json";
+								var urun20 = client20.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								#endregion
+
+								#region add products
+								int i = 0;
+								foreach (var item in siparisler_urunler)
 								{
 
-									string addition = "";
+									// Called with each product name before the product is looked up
+									// and added.
+									db_controls.sambaurunisimduzelt(item.name);
 
-									#region side dishes names to string
-									try
+									#region add to products table
+									// urunvarmi returns true when getProduct answers with a product. A
+									// product that the point-of-sale does not have is created here.
+									if (urunvarmi(item.name) == false)
 									{
-										int startsidedish = 0;
-										// Side dishes are grouped by name, with counts and prices
-										// summed. Two separate "Fries" lines of one each therefore
-										// show as a single "Fries * 2".
-										sql_cmdText = "select  name,sum(count) as count,sum(price) as price from in_takeaway_order_product_sidedishes where order_id=" + kayit_id + " and order_product_id=" + item.id + " group by name";
-										sql_sqlConnection.Open();
-										using (SqlCommand sql_sqlCommand = new SqlCommand(sql_cmdText, sql_sqlConnection))
+										try
 										{
-											SqlDataReader sidedishreader = sql_sqlCommand.ExecuteReader();
-											while (sidedishreader.Read())
+											WebClient client1 = new WebClient();
+											client1.Encoding = System.Text.Encoding.UTF8;
+											string fiyat = item.price.ToString();
+											fiyat = fiyat.ToString().Replace(",", ".");
+											// A product created here gets one portion, named after the
+											// default portion, at the order's price and with
+											// multiplier 1.
+											values = new Dictionary<string, string>
 											{
-												string sidedish = "";
-												// Both price branches produce the same text. A count
-												// of 1 shows only the name. Any other count adds " *
-												// count".
-												if (Convert.ToDecimal(sidedishreader["price"]) > 0)
-												{
-													if (sidedishreader["count"].ToString() != "1")
-													{
-														sidedish = sidedishreader["name"].ToString() + " * " + sidedishreader["count"].ToString();
-													}
-													else
-													{
-														sidedish = sidedishreader["name"].ToString();
-													}
-												}
-												else
-												{
-													if (sidedishreader["count"].ToString() != "1")
-													{
-														sidedish = sidedishreader["name"].ToString() + " * " + sidedishreader["count"].ToString();
-													}
-													else
-													{
-														sidedish = sidedishreader["name"].ToString();
-													}
-												}
-												// Add to addition
-												if (startsidedish == 0)
-												{
-													addition = "Default=" + sidedish + "=0";
-												}
-												else
-												{
-													addition = addition + ",Default=" + sidedish + "=0";
-												}
-												startsidedish = 1;
-											}
-											sidedishreader.Close();
+												{ "query", "mutation m {addProduct (name:\"" + GraphQLText(item.name) + "\",groupCode:\"" + GraphQLText(item.category) + "\",portions:[{name:\"" + default_portion + "\",price:" + GraphQLNumber(fiyat) + ",multiplier: 1}]){id,portions{id}}}"},
+											};
+											client1.Headers.Add("Authorization", "Bearer " + access_token);
+											client1.Headers[HttpRequestHeader.ContentType] = "application/json";
+											var urun = client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+
+											JObject json_tiket1 = JObject.Parse(urun);
+
+											dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
+											int product_id = data_tiket1.GetValue("id");
+											db_controls.postrefresh(access_token);
 										}
-
-										sql_sqlConnection.Close();
-										// The product remark becomes one more Default tag. When
-										// there are no side dishes, it is the only tag.
-										if (item.remark != "")
+										catch (Exception urun_add_error)
 										{
-											string remarktemp = "";
-											remarktemp = item.remark;
-											remarktemp = remarktemp.Replace("\n", String.Empty);
-											remarktemp = remarktemp.Replace("\r", String.Empty);
-											remarktemp = remarktemp.Replace("\t", String.Empty);
-											if (startsidedish == 0)
-											{
-												addition = "Default=" + remarktemp + "=0";
-											}
-											else
-											{
-												addition = addition + ",Default=" + remarktemp + "=0";
-											}
-
+											Console.WriteLine(urun_add_error.Message);
 										}
 									}
-									catch (Exception ek_error)
-									{
-										sql_sqlConnection.Close();
-										Console.WriteLine(ek_error.Message.ToString());
-									}
-									#endregion 
-
-									string fiyat_ticket = item.price.ToString();
-									fiyat_ticket = fiyat_ticket.ToString().Replace(",", ".");
-									WebClient client2 = new WebClient();
-									client2.Encoding = System.Text.Encoding.UTF8;
-									values = new Dictionary<string, string>
-									{
-										{ "query", "mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + GraphQLText(item.name) + "\"" + ",price:" + GraphQLNumber(fiyat_ticket) + ",quantity: " + item.count + ",portion:\"" + default_portion + "\",orderTags:\"" + GraphQLText(addition) +"\"){ orders{uid}}}"},
-									};
-									if (debugmode.Text == "Logging")
-										db_controls.logging("mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + item.name + "\"" + ",price:" + fiyat_ticket + ",quantity:" + item.count + ",portion:\"" + default_portion + "\",orderTags:\"" + addition + "\"){orders{uid}}}");
-									client2.Headers.Add("Authorization", "Bearer " + access_token);
-									client2.Headers[HttpRequestHeader.ContentType] = "application/json";
-									var urun2 = client2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
-
-								JObject json_tiket = JObject.Parse(urun2);
-
-									dynamic data_tiket = json_tiket["data"];
-									dynamic data_ticket = data_tiket["addOrderToTerminalTicket"]["orders"];
-
-									i = i + 1;
-								}
-								catch (Exception urunekleme_hatasi)
-								{
-									Console.WriteLine(urunekleme_hatasi.Message);
-								}
-								#endregion
-
-								i = i + 1;
-
-							}
-							#endregion
-
-							#region add dicounts
-							foreach (var item in siparisler_indirimler)
-							{
-
-
-								db_controls.sambaurunisimduzelt(item.name);
-
-								// Trailing spaces are trimmed from the discount name. The trimmed
-								// name is used for the lookup, the price update and the ticket
-								// line.
-								string indirimbasa = item.name;
-								indirimbasa = indirimbasa.TrimEnd();
-
-								#region add to products table
-								if (urunvarmi(indirimbasa) == false)
-								{
-
-									try
-									{
-
-										WebClient client1 = new WebClient();
-										client1.Encoding = System.Text.Encoding.UTF8;
-										string fiyat = item.price.ToString();
-										fiyat = fiyat.ToString().Replace(",", ".");
-										values = new Dictionary<string, string>
-										{
-											{ "query", "mutation m {addProduct (name:\"" + GraphQLText(item.name) + "\",portions:[{name:\"" + default_portion + "\",price:0,multiplier: 1}]){id,portions{id}}}"},
-										};
-										client1.Headers.Add("Authorization", "Bearer " + access_token);
-										client1.Headers[HttpRequestHeader.ContentType] = "application/json";
-										var urun = client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
-
-										JObject json_tiket1 = JObject.Parse(urun);
-
-										dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
-										int product_id = data_tiket1.GetValue("id");
-										db_controls.postrefresh(access_token);
-									}
-									catch (Exception urun_add_error)
-									{
-										Console.WriteLine(urun_add_error.Message);
-									}
-								}
-								#endregion
-
-
-								try
-								{
-									string fiyat_ticket = item.price.ToString();
-									fiyat_ticket = fiyat_ticket.ToString().Replace(",", ".");
-									#region update price
-									WebClient client3 = new WebClient();
-									client3.Encoding = System.Text.Encoding.UTF8;
-
-									// Sets the product's price to the discount amount before
-									// adding it to the ticket, so the line carries the negative
-									// value. notifyClients:true is sent with this change.
-									values = new Dictionary<string, string>
-									{
-										{ "query", "mutation m {updateProductPrice(name:\"" + GraphQLText(indirimbasa) + "\"" + ",price:" + GraphQLNumber(fiyat_ticket) + ",notifyClients:true,portion:\"" + default_portion + "\"){id}}"},
-									};
-									if (debugmode.Text == "Logging")
-										db_controls.logging("mutation m {updateProductPrice(name:\"" + indirimbasa + "\"" + ",price:" + fiyat_ticket + ",notifyClients:true,portion:\"" + default_portion + "\"){id}}");
-									client3.Headers.Add("Authorization", "Bearer " + access_token);
-									client3.Headers[HttpRequestHeader.ContentType] = "application/json";
-									var urun3 = client3.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 									#endregion
 
-									#region add to ticket
-									WebClient client2 = new WebClient();
-									client2.Encoding = System.Text.Encoding.UTF8;
-									values = new Dictionary<string, string>
+									#region add product to ticket
+
+									try
 									{
-										{ "query", "mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + GraphQLText(indirimbasa) + "\"" + ",price:" + GraphQLNumber(fiyat_ticket) + ",quantity: " + item.count + ",portion:\"" + default_portion + "\"){ orders{uid}}}"},
-									};
-									if (debugmode.Text == "Logging")
-										db_controls.logging("mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + indirimbasa + "\"" + ",price:" + fiyat_ticket + ",quantity:" + item.count + ",portion:\"" + default_portion + "\"){orders{uid}}}");
-									client2.Headers.Add("Authorization", "Bearer " + access_token);
-									client2.Headers[HttpRequestHeader.ContentType] = "application/json";
-									var urun2 = client2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+
+										string addition = "";
+
+										#region side dishes names to string
+										try
+										{
+											int startsidedish = 0;
+											// Side dishes are grouped by name, with counts and prices
+											// summed. Two separate "Fries" lines of one each therefore
+											// show as a single "Fries * 2".
+											sql_cmdText = "select  name,sum(count) as count,sum(price) as price from in_takeaway_order_product_sidedishes where order_id=" + kayit_id + " and order_product_id=" + item.id + " group by name";
+											sql_sqlConnection.Open();
+											using (SqlCommand sql_sqlCommand = new SqlCommand(sql_cmdText, sql_sqlConnection))
+											{
+												SqlDataReader sidedishreader = sql_sqlCommand.ExecuteReader();
+												while (sidedishreader.Read())
+												{
+													string sidedish = "";
+													// Both price branches produce the same text. A count
+													// of 1 shows only the name. Any other count adds " *
+													// count".
+													if (Convert.ToDecimal(sidedishreader["price"]) > 0)
+													{
+														if (sidedishreader["count"].ToString() != "1")
+														{
+															sidedish = sidedishreader["name"].ToString() + " * " + sidedishreader["count"].ToString();
+														}
+														else
+														{
+															sidedish = sidedishreader["name"].ToString();
+														}
+													}
+													else
+													{
+														if (sidedishreader["count"].ToString() != "1")
+														{
+															sidedish = sidedishreader["name"].ToString() + " * " + sidedishreader["count"].ToString();
+														}
+														else
+														{
+															sidedish = sidedishreader["name"].ToString();
+														}
+													}
+													// Add to addition
+													if (startsidedish == 0)
+													{
+														addition = "Default=" + sidedish + "=0";
+													}
+													else
+													{
+														addition = addition + ",Default=" + sidedish + "=0";
+													}
+													startsidedish = 1;
+												}
+												sidedishreader.Close();
+											}
+
+											sql_sqlConnection.Close();
+											// The product remark becomes one more Default tag. When
+											// there are no side dishes, it is the only tag.
+											if (item.remark != "")
+											{
+												string remarktemp = "";
+												remarktemp = item.remark;
+												remarktemp = remarktemp.Replace("\n", String.Empty);
+												remarktemp = remarktemp.Replace("\r", String.Empty);
+												remarktemp = remarktemp.Replace("\t", String.Empty);
+												if (startsidedish == 0)
+												{
+													addition = "Default=" + remarktemp + "=0";
+												}
+												else
+												{
+													addition = addition + ",Default=" + remarktemp + "=0";
+												}
+
+											}
+										}
+										catch (Exception ek_error)
+										{
+											sql_sqlConnection.Close();
+											Console.WriteLine(ek_error.Message.ToString());
+										}
+										#endregion 
+
+										string fiyat_ticket = item.price.ToString();
+										fiyat_ticket = fiyat_ticket.ToString().Replace(",", ".");
+										WebClient client2 = new WebClient();
+										client2.Encoding = System.Text.Encoding.UTF8;
+										values = new Dictionary<string, string>
+										{
+											{ "query", "mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + GraphQLText(item.name) + "\"" + ",price:" + GraphQLNumber(fiyat_ticket) + ",quantity: " + item.count + ",portion:\"" + default_portion + "\",orderTags:\"" + GraphQLText(addition) +"\"){ orders{uid}}}"},
+										};
+										if (debugmode.Text == "Logging")
+											db_controls.logging("mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + item.name + "\"" + ",price:" + fiyat_ticket + ",quantity:" + item.count + ",portion:\"" + default_portion + "\",orderTags:\"" + addition + "\"){orders{uid}}}");
+										client2.Headers.Add("Authorization", "Bearer " + access_token);
+										client2.Headers[HttpRequestHeader.ContentType] = "application/json";
+										var urun2 = client2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 
 									JObject json_tiket = JObject.Parse(urun2);
 
-									dynamic data_tiket = json_tiket["data"];
-									dynamic data_ticket = data_tiket["addOrderToTerminalTicket"]["orders"];
+										dynamic data_tiket = json_tiket["data"];
+										dynamic data_ticket = data_tiket["addOrderToTerminalTicket"]["orders"];
 
+										i = i + 1;
+									}
+									catch (Exception urunekleme_hatasi)
+									{
+										Console.WriteLine(urunekleme_hatasi.Message);
+									}
 									#endregion
+
+									i = i + 1;
+
 								}
-								catch (Exception indirimekleme_hatasi)
+								#endregion
+
+								#region add dicounts
+								foreach (var item in siparisler_indirimler)
 								{
-									Console.WriteLine(indirimekleme_hatasi.Message);
+
+
+									db_controls.sambaurunisimduzelt(item.name);
+
+									// Trailing spaces are trimmed from the discount name. The trimmed
+									// name is used for the lookup, the price update and the ticket
+									// line.
+									string indirimbasa = item.name;
+									indirimbasa = indirimbasa.TrimEnd();
+
+									#region add to products table
+									if (urunvarmi(indirimbasa) == false)
+									{
+
+										try
+										{
+
+											WebClient client1 = new WebClient();
+											client1.Encoding = System.Text.Encoding.UTF8;
+											string fiyat = item.price.ToString();
+											fiyat = fiyat.ToString().Replace(",", ".");
+											values = new Dictionary<string, string>
+											{
+												{ "query", "mutation m {addProduct (name:\"" + GraphQLText(item.name) + "\",portions:[{name:\"" + default_portion + "\",price:0,multiplier: 1}]){id,portions{id}}}"},
+											};
+											client1.Headers.Add("Authorization", "Bearer " + access_token);
+											client1.Headers[HttpRequestHeader.ContentType] = "application/json";
+											var urun = client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+
+											JObject json_tiket1 = JObject.Parse(urun);
+
+											dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
+											int product_id = data_tiket1.GetValue("id");
+											db_controls.postrefresh(access_token);
+										}
+										catch (Exception urun_add_error)
+										{
+											Console.WriteLine(urun_add_error.Message);
+										}
+									}
+									#endregion
+
+
+									try
+									{
+										string fiyat_ticket = item.price.ToString();
+										fiyat_ticket = fiyat_ticket.ToString().Replace(",", ".");
+										#region update price
+										WebClient client3 = new WebClient();
+										client3.Encoding = System.Text.Encoding.UTF8;
+
+										// Sets the product's price to the discount amount before
+										// adding it to the ticket, so the line carries the negative
+										// value. notifyClients:true is sent with this change.
+										values = new Dictionary<string, string>
+										{
+											{ "query", "mutation m {updateProductPrice(name:\"" + GraphQLText(indirimbasa) + "\"" + ",price:" + GraphQLNumber(fiyat_ticket) + ",notifyClients:true,portion:\"" + default_portion + "\"){id}}"},
+										};
+										if (debugmode.Text == "Logging")
+											db_controls.logging("mutation m {updateProductPrice(name:\"" + indirimbasa + "\"" + ",price:" + fiyat_ticket + ",notifyClients:true,portion:\"" + default_portion + "\"){id}}");
+										client3.Headers.Add("Authorization", "Bearer " + access_token);
+										client3.Headers[HttpRequestHeader.ContentType] = "application/json";
+										var urun3 = client3.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+										#endregion
+
+										#region add to ticket
+										WebClient client2 = new WebClient();
+										client2.Encoding = System.Text.Encoding.UTF8;
+										values = new Dictionary<string, string>
+										{
+											{ "query", "mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + GraphQLText(indirimbasa) + "\"" + ",price:" + GraphQLNumber(fiyat_ticket) + ",quantity: " + item.count + ",portion:\"" + default_portion + "\"){ orders{uid}}}"},
+										};
+										if (debugmode.Text == "Logging")
+											db_controls.logging("mutation m {addOrderToTerminalTicket(terminalId:\"" + terminal_id + "\",productName:\"" + indirimbasa + "\"" + ",price:" + fiyat_ticket + ",quantity:" + item.count + ",portion:\"" + default_portion + "\"){orders{uid}}}");
+										client2.Headers.Add("Authorization", "Bearer " + access_token);
+										client2.Headers[HttpRequestHeader.ContentType] = "application/json";
+										var urun2 = client2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+
+										JObject json_tiket = JObject.Parse(urun2);
+
+										dynamic data_tiket = json_tiket["data"];
+										dynamic data_ticket = data_tiket["addOrderToTerminalTicket"]["orders"];
+
+										#endregion
+									}
+									catch (Exception indirimekleme_hatasi)
+									{
+										Console.WriteLine(indirimekleme_hatasi.Message);
+									}
 								}
-							}
-							#endregion
+								#endregion
 
-							string requestedDeliveryTime = "";
-							#region close ticket and set ticket state
-							// "ASAP" orders get no time or date tags. Any other value is parsed
-							// with the current culture and split into "Tijd" and "Datum" tags. The
-							// trailing comma is there because more tags follow in the list.
-							if (siparisler.requestedDeliveryTime == "ASAP")
-							{
-							}
-							else
-							{
-								DateTime time_ticket_deliver_time = DateTime.Parse(siparisler.requestedDeliveryTime);
+								string requestedDeliveryTime = "";
+								#region close ticket and set ticket state
+								// "ASAP" orders get no time or date tags. Any other value is parsed
+								// with the current culture and split into "Tijd" and "Datum" tags. The
+								// trailing comma is there because more tags follow in the list.
+								if (siparisler.requestedDeliveryTime == "ASAP")
+								{
+								}
+								else
+								{
+									DateTime time_ticket_deliver_time = DateTime.Parse(siparisler.requestedDeliveryTime);
 
-								requestedDeliveryTime = "{tagName: \"Tijd\",tag: \"" + time_ticket_deliver_time.ToShortTimeString() + "\"},{tagName: \"Datum\",tag: \"" + time_ticket_deliver_time.ToShortDateString() + "\"},";
-							}
+									requestedDeliveryTime = "{tagName: \"Tijd\",tag: \"" + time_ticket_deliver_time.ToShortTimeString() + "\"},{tagName: \"Datum\",tag: \"" + time_ticket_deliver_time.ToShortDateString() + "\"},";
+								}
 
-							string states = "states:[{ stateName: \"Source\",state: \"Thuisbezorgd\"}]";
+								string states = "states:[{ stateName: \"Source\",state: \"Thuisbezorgd\"}]";
 
-							string paymentmethod = siparisler.paymentMethod;
+								string paymentmethod = siparisler.paymentMethod;
 
-							// Only "cash" maps to "Contant". Every other payment method becomes
-							// "Thuisbezorgd".
-							if (paymentmethod == "cash")
-							{
-								paymentmethod = "Contant";
-							}
-							else
-							{
-								paymentmethod = "Thuisbezorgd";
-							}
+								// Only "cash" maps to "Contant". Every other payment method becomes
+								// "Thuisbezorgd".
+								if (paymentmethod == "cash")
+								{
+									paymentmethod = "Contant";
+								}
+								else
+								{
+									paymentmethod = "Thuisbezorgd";
+								}
 
-							string ekkategori = "";
-							if (siparisler.orderType == "pickup")
-							{
-								ekkategori = "{tagName: \"" + ordertag_method + "\",tag: \"" + ordertag_pickup + "\"},";
-							}
-							else
-							{
-								ekkategori = "{tagName: \"" + ordertag_method + "\",tag: \"" + ordertag_delivery + "\"},";
-							}
+								string ekkategori = "";
+								if (siparisler.orderType == "pickup")
+								{
+									ekkategori = "{tagName: \"" + ordertag_method + "\",tag: \"" + ordertag_pickup + "\"},";
+								}
+								else
+								{
+									ekkategori = "{tagName: \"" + ordertag_method + "\",tag: \"" + ordertag_delivery + "\"},";
+								}
 
-							string paywith = siparisler.paysWith;
-							// paysWith was stored as empty text when the platform sent none, so
-							// ToString here does not meet a null value.
-							paywith = paywith.ToString().Replace(",", ".");
+								string paywith = siparisler.paysWith;
+								// paysWith was stored as empty text when the platform sent none, so
+								// ToString here does not meet a null value.
+								paywith = paywith.ToString().Replace(",", ".");
 
-							string remarktemp_tiket_remark = siparisler.remark;
+								string remarktemp_tiket_remark = siparisler.remark;
 
-							// Remove white space
-							remarktemp_tiket_remark = remarktemp_tiket_remark.Replace("\n", String.Empty);
-							remarktemp_tiket_remark = remarktemp_tiket_remark.Replace("\r", String.Empty);
-							remarktemp_tiket_remark = remarktemp_tiket_remark.Replace("\t", String.Empty);
+								// Remove white space
+								remarktemp_tiket_remark = remarktemp_tiket_remark.Replace("\n", String.Empty);
+								remarktemp_tiket_remark = remarktemp_tiket_remark.Replace("\r", String.Empty);
+								remarktemp_tiket_remark = remarktemp_tiket_remark.Replace("\t", String.Empty);
 
-							// Tag order in the list: order number, pay-with amount, optional time
-							// and date, pickup or delivery method, then payment method.
-							string tags = "tags:[{tagName: \"Ordernummer\",tag: \"" + GraphQLText(siparisler.publicReference) + "\"},{tagName: \"Klant wil betalen met\",tag: \"" + GraphQLText(paywith) + "\"}," + requestedDeliveryTime + ekkategori + "{tagName: \"Betaalmethode\",tag: \"" + paymentmethod + "\"}]";
-							WebClient client_ticket1 = new WebClient();
-							client_ticket1.Encoding = System.Text.Encoding.UTF8;
-							values = new Dictionary<string, string>{
-								{ "query", "mutation m {updateTerminalTicket(terminalId:\"" + terminal_id + "\",note:\"" + GraphQLText(remarktemp_tiket_remark) + "\"" + "," + states + "," + tags + ")}"},};
-							if (debugmode.Text == "Logging")
-								db_controls.logging("mutation m {updateTerminalTicket(terminalId:\"" + terminal_id + "\",note:\"" + remarktemp_tiket_remark + "\"" + "," + states + "," + tags + ")}");
-							client_ticket1.Headers.Add("Authorization", "Bearer " + access_token);
-							client_ticket1.Headers[HttpRequestHeader.ContentType] = "application/json";
-							var ticket_state1 = client_ticket1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								// Tag order in the list: order number, pay-with amount, optional time
+								// and date, pickup or delivery method, then payment method.
+								string tags = "tags:[{tagName: \"Ordernummer\",tag: \"" + GraphQLText(siparisler.publicReference) + "\"},{tagName: \"Klant wil betalen met\",tag: \"" + GraphQLText(paywith) + "\"}," + requestedDeliveryTime + ekkategori + "{tagName: \"Betaalmethode\",tag: \"" + paymentmethod + "\"}]";
+								WebClient client_ticket1 = new WebClient();
+								client_ticket1.Encoding = System.Text.Encoding.UTF8;
+								values = new Dictionary<string, string>{
+									{ "query", "mutation m {updateTerminalTicket(terminalId:\"" + terminal_id + "\",note:\"" + GraphQLText(remarktemp_tiket_remark) + "\"" + "," + states + "," + tags + ")}"},};
+								if (debugmode.Text == "Logging")
+									db_controls.logging("mutation m {updateTerminalTicket(terminalId:\"" + terminal_id + "\",note:\"" + remarktemp_tiket_remark + "\"" + "," + states + "," + tags + ")}");
+								client_ticket1.Headers.Add("Authorization", "Bearer " + access_token);
+								client_ticket1.Headers[HttpRequestHeader.ContentType] = "application/json";
+								var ticket_state1 = client_ticket1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 
-							#endregion
+								#endregion
 
-							#region change entity type of ticket
-							WebClient client_ent2 = new WebClient();
-							client_ent2.Encoding = System.Text.Encoding.UTF8;
-							values = new Dictionary<string, string>
-							{
-								{ "query", "mutation m {changeEntityOfTerminalTicket (terminalId:\"" + terminal_id + "\",type:\"" + samba_entity.Text + "\",name:\"" + GraphQLText(sonuc) + "\"){uid}}"},
-							};
-							if (debugmode.Text == "Logging")
-								db_controls.logging("mutation m {changeEntityOfTerminalTicket (terminalId:\"" + terminal_id + "\",type:\"" + samba_entity.Text + "\",name:\"" + sonuc + "\"){uid}}");
-							client_ent2.Headers.Add("Authorization", "Bearer " + access_token);
-							client_ent2.Headers[HttpRequestHeader.ContentType] = "application/json";
-							var ent2 = client_ent2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
-							#endregion
-
-							#region add payment
-							// isPaid is compared as text. Only the exact string "true" posts a
-							// payment, and that payment is for the full totalPrice.
-							if (siparisler.isPaid == "true")
-							{
-								string toplamfiyat_payment = siparisler.totalPrice.ToString();
-								toplamfiyat_payment = toplamfiyat_payment.ToString().Replace(",", ".");
-								WebClient client200 = new WebClient();
-								client200.Encoding = System.Text.Encoding.UTF8;
+								#region change entity type of ticket
+								WebClient client_ent2 = new WebClient();
+								client_ent2.Encoding = System.Text.Encoding.UTF8;
 								values = new Dictionary<string, string>
 								{
-									{ "query", "mutation m {payTerminalTicket(terminalId:\"" + terminal_id + "\", paymentTypeName:\"" + samba_payment.Text + "\",  description: \"" + samba_payment.Text + "\",    executePaymentProcessors: true, amount :"+ toplamfiyat_payment + ")}"},
+									{ "query", "mutation m {changeEntityOfTerminalTicket (terminalId:\"" + terminal_id + "\",type:\"" + samba_entity.Text + "\",name:\"" + GraphQLText(sonuc) + "\"){uid}}"},
 								};
 								if (debugmode.Text == "Logging")
-									db_controls.logging("mutation m {payTerminalTicket(terminalId:\"" + terminal_id + "\", paymentTypeName:\"" + samba_payment.Text + "\",  description: \"" + samba_payment.Text + "\",    executePaymentProcessors: true, amount :" + toplamfiyat_payment + ")}");
-								client200.Headers.Add("Authorization", "Bearer " + access_token);
-								client200.Headers[HttpRequestHeader.ContentType] = "application/json";
-								var urun200 = client200.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
-							}
+									db_controls.logging("mutation m {changeEntityOfTerminalTicket (terminalId:\"" + terminal_id + "\",type:\"" + samba_entity.Text + "\",name:\"" + sonuc + "\"){uid}}");
+								client_ent2.Headers.Add("Authorization", "Bearer " + access_token);
+								client_ent2.Headers[HttpRequestHeader.ContentType] = "application/json";
+								var ent2 = client_ent2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								#endregion
 
-							#endregion
+								#region add payment
+								// isPaid is compared as text. Only the exact string "true" posts a
+								// payment, and that payment is for the full totalPrice.
+								if (siparisler.isPaid == "true")
+								{
+									string toplamfiyat_payment = siparisler.totalPrice.ToString();
+									toplamfiyat_payment = toplamfiyat_payment.ToString().Replace(",", ".");
+									WebClient client200 = new WebClient();
+									client200.Encoding = System.Text.Encoding.UTF8;
+									values = new Dictionary<string, string>
+									{
+										{ "query", "mutation m {payTerminalTicket(terminalId:\"" + terminal_id + "\", paymentTypeName:\"" + samba_payment.Text + "\",  description: \"" + samba_payment.Text + "\",    executePaymentProcessors: true, amount :"+ toplamfiyat_payment + ")}"},
+									};
+									if (debugmode.Text == "Logging")
+										db_controls.logging("mutation m {payTerminalTicket(terminalId:\"" + terminal_id + "\", paymentTypeName:\"" + samba_payment.Text + "\",  description: \"" + samba_payment.Text + "\",    executePaymentProcessors: true, amount :" + toplamfiyat_payment + ")}");
+									client200.Headers.Add("Authorization", "Bearer " + access_token);
+									client200.Headers[HttpRequestHeader.ContentType] = "application/json";
+									var urun200 = client200.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								}
+
+								#endregion
+							}
+							catch (Exception ticket_error)
+							{
+								if (debugmode.Text == "Logging")
+									db_controls.logging("Main Timer Error: " + ticket_error.Message.ToString());
+							}
 
 							#region return true and write state
 
 							// The row is marked recorded and given the ticket uid after the ticket
-							// is filled and paid. This happens before the ticket is closed and
-							// before the platform status calls.
+							// is filled and paid, or after one of those steps failed. This happens
+							// before the ticket is closed and before the platform status calls.
 							sql_cmdText = "update in_takeaway_orders set recorded=1, samba_ticket_id=@ticket_uid where id=" + kayit_id;
 							sql_sqlConnection.Open();
 							SqlCommand sql_sqlCommand1 = new SqlCommand(sql_cmdText, sql_sqlConnection);
