@@ -2330,7 +2330,7 @@ namespace Plugins
 											// A size price is a surcharge on the base price. For
 											// example, base 8.50 plus size 2.00 gives a portion at
 											// 10.50, with ',' replaced by '.' afterwards.
-											String fiyat = (Convert.ToDecimal(content3.GetValue("price").ToString()) + Convert.ToDecimal(price)).ToString();
+											String fiyat = (Convert.ToDecimal(content3.GetValue("price").ToString()) + Convert.ToDecimal(price, CultureInfo.InvariantCulture)).ToString();
 											fiyat = fiyat.Replace(",", ".");
 											// Portions are joined with commas into one list, so
 											// the product gets one portion per size.
