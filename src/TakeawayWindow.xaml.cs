@@ -2267,8 +2267,9 @@ namespace Plugins
 
 			Telemetry.TrackEvent("Fetch Menu");
 
-			// The menu import runs off the UI thread. The continuation saves the settings back on
-			// the UI context.
+			// The menu import runs off the UI thread, so the debug mode is read here. The
+			// continuation saves the settings back on the UI context.
+			string debug = debugmode.Text;
 			Task taskA = Task.Factory.StartNew(() =>
 			{
 				db_controls db_controls1 = new db_controls();
@@ -2372,7 +2373,7 @@ namespace Plugins
 							catch (Exception ex)
 							{
 								Console.WriteLine("->" + ex.Message.ToString());
-								if (debugmode.Text == "Logging")
+								if (debug == "Logging")
 									db_controls1.logging("Error While Fetching Menu: " + ex.Message.ToString());
 							}
 						}
