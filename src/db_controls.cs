@@ -760,8 +760,9 @@ namespace Plugins
 
             // uygun varlığı bul
             short entityid = findEntityType(Settings.Default.varlik.ToString());
-            // entity field creator
-            entityFieldCreator(entityid);
+            // entity field creator, only for an entity type that was found
+            if (entityid != 0)
+                entityFieldCreator(entityid);
         }
 
         // LOG TO FILE
