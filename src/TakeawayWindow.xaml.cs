@@ -223,6 +223,9 @@ namespace Plugins
 
 		void timer_calistir()
 		{
+			// A timer from an earlier check is stopped, so only one poll timer runs.
+			if (timer != null)
+				timer.Stop();
 			timer = new System.Windows.Threading.DispatcherTimer();
 			// The timer ticks every 500 ms. The poll runs when count passes 20, which is about
 			// every 21 ticks, or roughly 10.5 seconds plus the time the previous pass took. The
