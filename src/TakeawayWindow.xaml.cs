@@ -2052,7 +2052,7 @@ namespace Plugins
 					client_pickup.Encoding = System.Text.Encoding.UTF8;
 					var values_pickup = new Dictionary<string, string>
 										{
-											{ "query", "mutation {registerTerminal(user:\"" + samba_user.Text + "\",ticketType:\"" + samba_pickuptype.Text + "\",terminal:\"" + samba_terminal.Text + "\",department:\"" + samba_department.Text + "\")}"},
+											{ "query", "mutation {registerTerminal(user:\"" + samba_user.Text + "\",ticketType:\"" + samba_pickuptype.Text + "\",terminal:\"" + samba_terminal.Text + "\",department:\"" + samba_department_pickup.Text + "\")}"},
 										};
 					client_pickup.Headers.Add("Authorization", "Bearer " + access_token);
 					client_pickup.Headers[HttpRequestHeader.ContentType] = "application/json";
