@@ -402,16 +402,19 @@ namespace Plugins
 
 										string productremark = item2.remark;
 
+										if (string.IsNullOrEmpty(productremark))
+											productremark = "";
+
 										// Remove white space
-										remarktemp = remarktemp.Replace("\n", String.Empty);
-										remarktemp = remarktemp.Replace("\r", String.Empty);
-										remarktemp = remarktemp.Replace("\t", String.Empty);
+										productremark = productremark.Replace("\n", String.Empty);
+										productremark = productremark.Replace("\r", String.Empty);
+										productremark = productremark.Replace("\t", String.Empty);
 
 										// Clean special characters
-										remarktemp = remarktemp.Replace("=", String.Empty);
-										remarktemp = remarktemp.Replace(",", String.Empty);
-										remarktemp = remarktemp.Replace("\\", String.Empty);
-										remarktemp = remarktemp.Replace("\"", "'");
+										productremark = productremark.Replace("=", String.Empty);
+										productremark = productremark.Replace(",", String.Empty);
+										productremark = productremark.Replace("\\", String.Empty);
+										productremark = productremark.Replace("\"", "'");
 
 										product_id = db_controls.orderproductekle(orderkayit, item2.name, item2.category, item2.count, item2.price, productremark);
 
