@@ -637,23 +637,23 @@ namespace Plugins
 
 							refreshtoken();
 							#region create_terminal_ticket
-							WebClient client210 = new WebClient();
-							client210.Encoding = System.Text.Encoding.UTF8;
-							var values210 = new Dictionary<string, string>
+							WebClient client_create = new WebClient();
+							client_create.Encoding = System.Text.Encoding.UTF8;
+							var values_create = new Dictionary<string, string>
 							{
 								{ "query", "mutation {createTerminalTicket(terminalId:\"" + terminal_id + "\"){id,uid}}"},
 							};
 							if (debugmode.Text == "Logging")
 								db_controls.logging("mutation {createTerminalTicket(terminalId:\"" + terminal_id + "\"){id}}");
-							client210.Headers.Add("Authorization", "Bearer " + access_token);
-							client210.Headers[HttpRequestHeader.ContentType] = "application/json";
+							client_create.Headers.Add("Authorization", "Bearer " + access_token);
+							client_create.Headers[HttpRequestHeader.ContentType] = "application/json";
 							// The uid of the new ticket is written to the order row later. It is
 							// also the key used to report delivery states back to the platform.
-							var urun210 = client210.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values210));
-							JObject json_tiket110 = JObject.Parse(urun210);
+							var sonuc_create = client_create.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values_create));
+							JObject json_create = JObject.Parse(sonuc_create);
 
-							dynamic data_tiket110 = json_tiket110["data"]["createTerminalTicket"];
-							string ticket_uid = data_tiket110.GetValue("uid");
+							dynamic data_create = json_create["data"]["createTerminalTicket"];
+							string ticket_uid = data_create.GetValue("uid");
 
 							// Plays the sound file from the working directory when each new ticket
 							// is created.
@@ -728,8 +728,8 @@ namespace Plugins
 
 								#region add delivery fee
 
-								WebClient client20 = new WebClient();
-								client20.Encoding = System.Text.Encoding.UTF8;
+								WebClient client_fee = new WebClient();
+								client_fee.Encoding = System.Text.Encoding.UTF8;
 								// decimal.ToString follows the current culture and may write 2,50.
 								// Replacing the comma gives 2.50, which is valid as a bare GraphQL
 								// number.
@@ -741,9 +741,9 @@ namespace Plugins
 								};
 								if (debugmode.Text == "Logging")
 									db_controls.logging("mutation m {addCalculationToTicket(terminalId:\"" + terminal_id + "\",calculationName:\"" + samba_tip.Text + "\",amount:" + siparisler.deliveryCosts.ToString() + "){id}}");
-								client20.Headers.Add("Authorization", "Bearer " + access_token);
-								client20.Headers[HttpRequestHeader.ContentType] = "application/json";
-								var urun20 = client20.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								client_fee.Headers.Add("Authorization", "Bearer " + access_token);
+								client_fee.Headers[HttpRequestHeader.ContentType] = "application/json";
+								var sonuc_fee = client_fee.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 								#endregion
 
 								#region add products
@@ -1094,17 +1094,17 @@ namespace Plugins
 								{
 									string toplamfiyat_payment = siparisler.totalPrice.ToString();
 									toplamfiyat_payment = toplamfiyat_payment.ToString().Replace(",", ".");
-									WebClient client200 = new WebClient();
-									client200.Encoding = System.Text.Encoding.UTF8;
+									WebClient client_payment = new WebClient();
+									client_payment.Encoding = System.Text.Encoding.UTF8;
 									values = new Dictionary<string, string>
 									{
 										{ "query", "mutation m {payTerminalTicket(terminalId:\"" + terminal_id + "\", paymentTypeName:\"" + samba_payment.Text + "\",  description: \"" + samba_payment.Text + "\",    executePaymentProcessors: true, amount :"+ toplamfiyat_payment + ")}"},
 									};
 									if (debugmode.Text == "Logging")
 										db_controls.logging("mutation m {payTerminalTicket(terminalId:\"" + terminal_id + "\", paymentTypeName:\"" + samba_payment.Text + "\",  description: \"" + samba_payment.Text + "\",    executePaymentProcessors: true, amount :" + toplamfiyat_payment + ")}");
-									client200.Headers.Add("Authorization", "Bearer " + access_token);
-									client200.Headers[HttpRequestHeader.ContentType] = "application/json";
-									var urun200 = client200.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+									client_payment.Headers.Add("Authorization", "Bearer " + access_token);
+									client_payment.Headers[HttpRequestHeader.ContentType] = "application/json";
+									var sonuc_payment = client_payment.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 								}
 
 								#endregion
@@ -1252,14 +1252,14 @@ namespace Plugins
 								using (SqlCommand sqlCommand = new SqlCommand(get_tickets_states, sqlConnection))
 								{
 									sqlCommand.Parameters.AddWithValue("@ticket_uid", sambadb_ticket_uid ?? "");
-									SqlDataReader reader106 = sqlCommand.ExecuteReader();
-									while (reader106.Read())
+									SqlDataReader reader = sqlCommand.ExecuteReader();
+									while (reader.Read())
 									{
-										string gelenstate = reader106["TicketStates"].ToString();
+										string gelenstate = reader["TicketStates"].ToString();
 										// The TicketStates column holds a JSON list. Each entry's
 										// SN is compared with the configured state name and its S
 										// with the configured state values.
-										var Jsonstate = JsonConvert.DeserializeObject<List<ticket_state>>(reader106["TicketStates"].ToString());
+										var Jsonstate = JsonConvert.DeserializeObject<List<ticket_state>>(reader["TicketStates"].ToString());
 										foreach (var degiskenler in Jsonstate)
 										{
 											#region state In Delivery
@@ -1267,34 +1267,34 @@ namespace Plugins
 											// text, the platform is told "in_delivery".
 											if (degiskenler.SN == samba_delivery_state.Text && degiskenler.S == samba_in_delivery.Text)
 											{
-												String urlticketstate222 = "https://posapi.takeaway.com/1.0/status";
-												HttpWebRequest httpWebRequestticketstate222 = (HttpWebRequest)WebRequest.Create(urlticketstate222);
-												httpWebRequestticketstate222.ContentType = "application/json";
-												httpWebRequestticketstate222.Method = "POST";
+												String urlticketstate = "https://posapi.takeaway.com/1.0/status";
+												HttpWebRequest httpWebRequestticketstate = (HttpWebRequest)WebRequest.Create(urlticketstate);
+												httpWebRequestticketstate.ContentType = "application/json";
+												httpWebRequestticketstate.Method = "POST";
 												ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
 												SecurityProtocolType.Tls11 |
 												SecurityProtocolType.Tls12;
 
-												using (var streamWriter222 = new StreamWriter(httpWebRequestticketstate222.GetRequestStream()))
+												using (var streamWriter = new StreamWriter(httpWebRequestticketstate.GetRequestStream()))
 												{
-													var json_ticket222 = new JavaScriptSerializer().Serialize(new
+													var json_ticket = new JavaScriptSerializer().Serialize(new
 													{
 														orderId = db_controls.order_id_bul(sambadb_ticket_uid),
 														orderKey = db_controls.order_key_bul(sambadb_ticket_uid),
 														state = "in_delivery"
 													});
-													streamWriter222.Write(json_ticket222);
-													streamWriter222.Flush();
-													streamWriter222.Close();
+													streamWriter.Write(json_ticket);
+													streamWriter.Flush();
+													streamWriter.Close();
 												}
 
-												var httpResponseid222 = (HttpWebResponse)httpWebRequestticketstate222.GetResponse();
-												using (var streamReader222 = new StreamReader(httpResponseid222.GetResponseStream()))
+												var httpResponseid = (HttpWebResponse)httpWebRequestticketstate.GetResponse();
+												using (var streamReader = new StreamReader(httpResponseid.GetResponseStream()))
 												{
-													var result222 = streamReader222.ReadToEnd();
+													var result = streamReader.ReadToEnd();
 													db_controls db_controls5 = new db_controls();
 													if (debugmode.Text == "Logging")
-														db_controls5.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result222);
+														db_controls5.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
 												}
 											}
 											#endregion
@@ -1305,41 +1305,41 @@ namespace Plugins
 											// flagged as delivered.
 											if (degiskenler.SN == samba_delivery_state.Text && degiskenler.S == samba_delivered.Text)
 											{
-												String urlticketstate222 = "https://posapi.takeaway.com/1.0/status";
-												HttpWebRequest httpWebRequestticketstate222 = (HttpWebRequest)WebRequest.Create(urlticketstate222);
-												httpWebRequestticketstate222.ContentType = "application/json";
-												httpWebRequestticketstate222.Method = "POST";
+												String urlticketstate = "https://posapi.takeaway.com/1.0/status";
+												HttpWebRequest httpWebRequestticketstate = (HttpWebRequest)WebRequest.Create(urlticketstate);
+												httpWebRequestticketstate.ContentType = "application/json";
+												httpWebRequestticketstate.Method = "POST";
 												ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
 												SecurityProtocolType.Tls11 |
 												SecurityProtocolType.Tls12;
 
-												using (var streamWriter222 = new StreamWriter(httpWebRequestticketstate222.GetRequestStream()))
+												using (var streamWriter = new StreamWriter(httpWebRequestticketstate.GetRequestStream()))
 												{
-													var json_ticket222 = new JavaScriptSerializer().Serialize(new
+													var json_ticket = new JavaScriptSerializer().Serialize(new
 													{
 														orderId = db_controls.order_id_bul(sambadb_ticket_uid),
 														orderKey = db_controls.order_key_bul(sambadb_ticket_uid),
 														state = "delivered"
 													});
-													streamWriter222.Write(json_ticket222);
-													streamWriter222.Flush();
-													streamWriter222.Close();
+													streamWriter.Write(json_ticket);
+													streamWriter.Flush();
+													streamWriter.Close();
 												}
 
-												var httpResponseid222 = (HttpWebResponse)httpWebRequestticketstate222.GetResponse();
-												using (var streamReader222 = new StreamReader(httpResponseid222.GetResponseStream()))
+												var httpResponseid = (HttpWebResponse)httpWebRequestticketstate.GetResponse();
+												using (var streamReader = new StreamReader(httpResponseid.GetResponseStream()))
 												{
-													var result222 = streamReader222.ReadToEnd();
+													var result = streamReader.ReadToEnd();
 													db_controls db_controls5 = new db_controls();
 													if (debugmode.Text == "Logging")
-														db_controls5.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result222);
+														db_controls5.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
 												}
 
 												get_tickets_states = "update in_takeaway_orders set delivered='1'  where samba_ticket_id=@ticket_uid";
 												sqlConnection2.Open();
-												SqlCommand sql_sqlCommand111 = new SqlCommand(get_tickets_states, sqlConnection2);
-												sql_sqlCommand111.Parameters.AddWithValue("@ticket_uid", sambadb_ticket_uid ?? "");
-												sql_sqlCommand111.ExecuteNonQuery();
+												SqlCommand sql_sqlCommand = new SqlCommand(get_tickets_states, sqlConnection2);
+												sql_sqlCommand.Parameters.AddWithValue("@ticket_uid", sambadb_ticket_uid ?? "");
+												sql_sqlCommand.ExecuteNonQuery();
 												sqlConnection2.Close();
 
 											}
@@ -1349,7 +1349,7 @@ namespace Plugins
 									// The reader is closed before sqlConnection closes. Updates
 									// use the second connection, sqlConnection2, because this
 									// reader still holds the first one open.
-									reader106.Close();
+									reader.Close();
 								}
 								sqlConnection.Close();
 							}
@@ -1730,96 +1730,96 @@ namespace Plugins
 
 				sambasettings.Open();
 
-				SqlCommand command18 = new SqlCommand("select Name from Users", sambasettings);
-				SqlDataReader reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				SqlCommand command = new SqlCommand("select Name from Users", sambasettings);
+				SqlDataReader reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_user.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_user.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
-				command18 = new SqlCommand("select Name from GraphqlClients", sambasettings);
-				reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				command = new SqlCommand("select Name from GraphqlClients", sambasettings);
+				reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_app.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_app.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
-				command18 = new SqlCommand("select Name from EntityTypes", sambasettings);
-				reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				command = new SqlCommand("select Name from EntityTypes", sambasettings);
+				reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_entity.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_entity.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
-				command18 = new SqlCommand("select Name from Terminals", sambasettings);
-				reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				command = new SqlCommand("select Name from Terminals", sambasettings);
+				reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_terminal.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_terminal.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
-				command18 = new SqlCommand("select Name from Departments", sambasettings);
-				reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				command = new SqlCommand("select Name from Departments", sambasettings);
+				reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_department.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
-						samba_department_pickup.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_department.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
+						samba_department_pickup.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
-				command18 = new SqlCommand("select Name from TicketTypes", sambasettings);
-				reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				command = new SqlCommand("select Name from TicketTypes", sambasettings);
+				reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_pickuptype.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
-						samba_deliverytype.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_pickuptype.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
+						samba_deliverytype.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
-				command18 = new SqlCommand("select Name from CalculationTypes", sambasettings);
-				reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				command = new SqlCommand("select Name from CalculationTypes", sambasettings);
+				reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_tip.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
-						samba_delivery.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_tip.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
+						samba_delivery.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
-				command18 = new SqlCommand("select Name from PaymentTypes", sambasettings);
-				reader18 = command18.ExecuteReader();
-				if (reader18.HasRows)
+				command = new SqlCommand("select Name from PaymentTypes", sambasettings);
+				reader = command.ExecuteReader();
+				if (reader.HasRows)
 				{
-					while (reader18.Read())
+					while (reader.Read())
 					{
-						samba_payment.Items.Add(new KeyValuePair<string, string>(reader18["Name"].ToString(), reader18["Name"].ToString()));
+						samba_payment.Items.Add(new KeyValuePair<string, string>(reader["Name"].ToString(), reader["Name"].ToString()));
 					}
 				}
-				reader18.Close();
+				reader.Close();
 
 				sambasettings.Close();
 
