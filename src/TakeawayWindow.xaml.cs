@@ -441,8 +441,7 @@ namespace Plugins
 				}
 				catch (Exception orderex)
 				{
-					db_controls db_controls2 = new db_controls();
-					if (debugmode.Text == "Logging") db_controls2.logging("Main Timer Error: " + orderex.Message.ToString());
+					if (debugmode.Text == "Logging") db_controls.logging("Main Timer Error: " + orderex.Message.ToString());
 				}
 
 				try
@@ -1292,9 +1291,8 @@ namespace Plugins
 												using (var streamReader = new StreamReader(httpResponseid.GetResponseStream()))
 												{
 													var result = streamReader.ReadToEnd();
-													db_controls db_controls5 = new db_controls();
 													if (debugmode.Text == "Logging")
-														db_controls5.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
+														db_controls.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
 												}
 											}
 											#endregion
@@ -1330,9 +1328,8 @@ namespace Plugins
 												using (var streamReader = new StreamReader(httpResponseid.GetResponseStream()))
 												{
 													var result = streamReader.ReadToEnd();
-													db_controls db_controls5 = new db_controls();
 													if (debugmode.Text == "Logging")
-														db_controls5.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
+														db_controls.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
 												}
 
 												get_tickets_states = "update in_takeaway_orders set delivered='1'  where samba_ticket_id=@ticket_uid";
@@ -1355,10 +1352,9 @@ namespace Plugins
 							}
 							catch (Exception getstates_to_db_error)
 							{
-								db_controls db_controls10 = new db_controls();
 								sqlConnection.Close();
 								if (debugmode.Text == "Logging")
-									db_controls10.logging("Update Error: " + getstates_to_db_error.Message.ToString());
+									db_controls.logging("Update Error: " + getstates_to_db_error.Message.ToString());
 							}
 
 						}
@@ -1369,9 +1365,8 @@ namespace Plugins
 					}
 					catch (Exception urun_samba_aktarim_error)
 					{
-						db_controls db_controls1 = new db_controls();
 						if (debugmode.Text == "Logging")
-							db_controls1.logging("Main Timer Error: " + urun_samba_aktarim_error.Message.ToString());
+							db_controls.logging("Main Timer Error: " + urun_samba_aktarim_error.Message.ToString());
 					}
 					#endregion
 				}
@@ -2278,9 +2273,8 @@ namespace Plugins
 			string debug = debugmode.Text;
 			Task taskA = Task.Factory.StartNew(() =>
 			{
-				db_controls db_controls1 = new db_controls();
 				// dbbosalt is called before any menu item is imported.
-				db_controls1.dbbosalt();
+				db_controls.dbbosalt();
 				JObject json = JObject.Parse(donus);
 				dynamic catlist = json["categories"];
 				int i = 0;
@@ -2320,8 +2314,8 @@ namespace Plugins
 										JObject json_tiket1 = JObject.Parse(urun);
 										dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
 										int product_id = data_tiket1.GetValue("id");
-										db_controls1.urunekle(i2, product_id, i2_name, price);
-										db_controls1.postrefresh(access_token);
+										db_controls.urunekle(i2, product_id, i2_name, price);
+										db_controls.postrefresh(access_token);
 										#endregion
 									}
 									else
@@ -2362,8 +2356,8 @@ namespace Plugins
 										JObject json_tiket1 = JObject.Parse(urun);
 										dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
 										int product_id = data_tiket1.GetValue("id");
-										db_controls1.urunekle(i2, product_id, i2_name, price);
-										db_controls1.postrefresh(access_token);
+										db_controls.urunekle(i2, product_id, i2_name, price);
+										db_controls.postrefresh(access_token);
 										#endregion
 
 									}
@@ -2372,7 +2366,7 @@ namespace Plugins
 								{
 
 									int product_id = Convert.ToInt32(sambaurunkontrol);
-									db_controls1.urunekle(i2, product_id, i2_name, price);
+									db_controls.urunekle(i2, product_id, i2_name, price);
 
 								}
 							}
@@ -2380,7 +2374,7 @@ namespace Plugins
 							{
 								Console.WriteLine("->" + ex.Message.ToString());
 								if (debug == "Logging")
-									db_controls1.logging("Error While Fetching Menu: " + ex.Message.ToString());
+									db_controls.logging("Error While Fetching Menu: " + ex.Message.ToString());
 							}
 						}
 					}
