@@ -201,7 +201,7 @@ namespace Plugins
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show("Takeaway Plugin Error: " + ex.Message.ToString());
+				MessageBox.Show("Takeaway Plugin Error: " + ex.Message);
 			}
 		}
 
@@ -441,7 +441,7 @@ namespace Plugins
 				}
 				catch (Exception orderex)
 				{
-					if (debugmode.Text == "Logging") db_controls.logging("Main Timer Error: " + orderex.Message.ToString());
+					if (debugmode.Text == "Logging") db_controls.logging("Main Timer Error: " + orderex.Message);
 				}
 
 				try
@@ -536,7 +536,7 @@ namespace Plugins
 							catch (Exception line_error)
 							{
 								sql_sqlConnection.Close();
-								Console.WriteLine(line_error.Message.ToString());
+								Console.WriteLine(line_error.Message);
 							}
 							#endregion
 
@@ -584,7 +584,7 @@ namespace Plugins
 							catch (Exception child_error)
 							{
 								sql_sqlConnection.Close();
-								Console.WriteLine(child_error.Message.ToString());
+								Console.WriteLine(child_error.Message);
 							}
 							#endregion
 
@@ -614,7 +614,7 @@ namespace Plugins
 							catch (Exception child_error)
 							{
 								sql_sqlConnection.Close();
-								Console.WriteLine(child_error.Message.ToString());
+								Console.WriteLine(child_error.Message);
 							}
 							#endregion
 							#endregion
@@ -763,8 +763,7 @@ namespace Plugins
 										{
 											WebClient client1 = new WebClient();
 											client1.Encoding = System.Text.Encoding.UTF8;
-											string fiyat = item.price.ToString();
-											fiyat = fiyat.ToString().Replace(",", ".");
+											string fiyat = item.price.Replace(",", ".");
 											// A product created here gets one portion, named after the
 											// default portion, at the order's price and with
 											// multiplier 1.
@@ -874,12 +873,11 @@ namespace Plugins
 										catch (Exception ek_error)
 										{
 											sql_sqlConnection.Close();
-											Console.WriteLine(ek_error.Message.ToString());
+											Console.WriteLine(ek_error.Message);
 										}
 										#endregion 
 
-										string fiyat_ticket = item.price.ToString();
-										fiyat_ticket = fiyat_ticket.ToString().Replace(",", ".");
+										string fiyat_ticket = item.price.Replace(",", ".");
 										WebClient client2 = new WebClient();
 										client2.Encoding = System.Text.Encoding.UTF8;
 										values = new Dictionary<string, string>
@@ -932,8 +930,7 @@ namespace Plugins
 
 											WebClient client1 = new WebClient();
 											client1.Encoding = System.Text.Encoding.UTF8;
-											string fiyat = item.price.ToString();
-											fiyat = fiyat.ToString().Replace(",", ".");
+											string fiyat = item.price.Replace(",", ".");
 											values = new Dictionary<string, string>
 											{
 												{ "query", "mutation m {addProduct (name:\"" + GraphQLText(item.name) + "\",portions:[{name:\"" + default_portion + "\",price:0,multiplier: 1}]){id,portions{id}}}"},
@@ -958,8 +955,7 @@ namespace Plugins
 
 									try
 									{
-										string fiyat_ticket = item.price.ToString();
-										fiyat_ticket = fiyat_ticket.ToString().Replace(",", ".");
+										string fiyat_ticket = item.price.Replace(",", ".");
 										#region update price
 										WebClient client3 = new WebClient();
 										client3.Encoding = System.Text.Encoding.UTF8;
@@ -1047,8 +1043,8 @@ namespace Plugins
 
 								string paywith = siparisler.paysWith;
 								// paysWith was stored as empty text when the platform sent none, so
-								// ToString here does not meet a null value.
-								paywith = paywith.ToString().Replace(",", ".");
+								// Replace here does not meet a null value.
+								paywith = paywith.Replace(",", ".");
 
 								string remarktemp_tiket_remark = siparisler.remark;
 
@@ -1092,7 +1088,7 @@ namespace Plugins
 								if (siparisler.isPaid == "true")
 								{
 									string toplamfiyat_payment = siparisler.totalPrice.ToString();
-									toplamfiyat_payment = toplamfiyat_payment.ToString().Replace(",", ".");
+									toplamfiyat_payment = toplamfiyat_payment.Replace(",", ".");
 									WebClient client_payment = new WebClient();
 									client_payment.Encoding = System.Text.Encoding.UTF8;
 									values = new Dictionary<string, string>
@@ -1111,7 +1107,7 @@ namespace Plugins
 							catch (Exception ticket_error)
 							{
 								if (debugmode.Text == "Logging")
-									db_controls.logging("Main Timer Error: " + ticket_error.Message.ToString());
+									db_controls.logging("Main Timer Error: " + ticket_error.Message);
 							}
 
 							#region return true and write state
@@ -1292,7 +1288,7 @@ namespace Plugins
 												{
 													var result = streamReader.ReadToEnd();
 													if (debugmode.Text == "Logging")
-														db_controls.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
+														db_controls.logging("Ticket State Update (" + sambadb_ticket_uid + "):" + result);
 												}
 											}
 											#endregion
@@ -1329,7 +1325,7 @@ namespace Plugins
 												{
 													var result = streamReader.ReadToEnd();
 													if (debugmode.Text == "Logging")
-														db_controls.logging("Ticket State Update (" + sambadb_ticket_uid.ToString() + "):" + result);
+														db_controls.logging("Ticket State Update (" + sambadb_ticket_uid + "):" + result);
 												}
 
 												get_tickets_states = "update in_takeaway_orders set delivered='1'  where samba_ticket_id=@ticket_uid";
@@ -1354,7 +1350,7 @@ namespace Plugins
 							{
 								sqlConnection.Close();
 								if (debugmode.Text == "Logging")
-									db_controls.logging("Update Error: " + getstates_to_db_error.Message.ToString());
+									db_controls.logging("Update Error: " + getstates_to_db_error.Message);
 							}
 
 						}
@@ -1366,7 +1362,7 @@ namespace Plugins
 					catch (Exception urun_samba_aktarim_error)
 					{
 						if (debugmode.Text == "Logging")
-							db_controls.logging("Main Timer Error: " + urun_samba_aktarim_error.Message.ToString());
+							db_controls.logging("Main Timer Error: " + urun_samba_aktarim_error.Message);
 					}
 					#endregion
 				}
@@ -1516,7 +1512,7 @@ namespace Plugins
 			{
 				db_controls db_controls = new db_controls();
 				if (debugmode.Text == "Logging")
-					db_controls.logging("Error: " + ex.Message.ToString());
+					db_controls.logging("Error: " + ex.Message);
 				return false;
 			}
 		}
@@ -1566,7 +1562,7 @@ namespace Plugins
 			{
 				db_controls db_controls = new db_controls();
 				if (debugmode.Text == "Logging")
-					db_controls.logging("Error: " + ex.Message.ToString());
+					db_controls.logging("Error: " + ex.Message);
 			}
 		}
 
@@ -1675,7 +1671,7 @@ namespace Plugins
 			{
 				db_controls db_controls = new db_controls();
 				if (debugmode.Text == "Logging")
-					db_controls.logging("Error: " + ex.Message.ToString());
+					db_controls.logging("Error: " + ex.Message);
 			}
 		}
 
@@ -1968,7 +1964,7 @@ namespace Plugins
 				samba_baglanti = 0;
 				db_controls db_controls = new db_controls();
 				if (debugmode.Text == "Logging")
-					db_controls.logging("Refresh Token Problem: " + ex.Message.ToString());
+					db_controls.logging("Refresh Token Problem: " + ex.Message);
 			}
 		}
 		/// <summary>
@@ -2127,7 +2123,7 @@ namespace Plugins
 			}
 			catch (Exception e)
 			{
-				MessageBox.Show("Takeaway Plugin Error: " + e.Message.ToString());
+				MessageBox.Show("Takeaway Plugin Error: " + e.Message);
 			}
 		}
 		private void tasiyici_Initialized(object sender, EventArgs e)
@@ -2189,7 +2185,7 @@ namespace Plugins
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show("Takeaway Plugin Error: " + ex.Message.ToString());
+				MessageBox.Show("Takeaway Plugin Error: " + ex.Message);
 			}
 
 		}
@@ -2306,7 +2302,7 @@ namespace Plugins
 										WebClient client1 = new WebClient();
 										var values = new Dictionary<string, string>
 										{
-											{ "query", "mutation m {addProduct (name:\"" + GraphQLText(i2_name) + "\",groupCode:\"" + GraphQLText(catname) + "\",portions:[{name:\"" + default_portion + "\",price:" + GraphQLNumber(price.ToString()) + ",multiplier: 1}]){id,portions{id}}}"},
+											{ "query", "mutation m {addProduct (name:\"" + GraphQLText(i2_name) + "\",groupCode:\"" + GraphQLText(catname) + "\",portions:[{name:\"" + default_portion + "\",price:" + GraphQLNumber(price) + ",multiplier: 1}]){id,portions{id}}}"},
 										};
 										client1.Headers.Add("Authorization", "Bearer " + access_token);
 										client1.Headers[HttpRequestHeader.ContentType] = "application/json";
@@ -2372,9 +2368,9 @@ namespace Plugins
 							}
 							catch (Exception ex)
 							{
-								Console.WriteLine("->" + ex.Message.ToString());
+								Console.WriteLine("->" + ex.Message);
 								if (debug == "Logging")
-									db_controls.logging("Error While Fetching Menu: " + ex.Message.ToString());
+									db_controls.logging("Error While Fetching Menu: " + ex.Message);
 							}
 						}
 					}

@@ -180,7 +180,7 @@ namespace Plugins
                 catch (Exception ex)
                 {
                     sqlConnection.Close();
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                     return samba_ticket_ids;
                 }
             }
@@ -217,7 +217,7 @@ namespace Plugins
                 catch(Exception ex)
                 {
                     sqlConnection.Close();
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                     return order_id;
                 }
             }
@@ -253,7 +253,7 @@ namespace Plugins
                 catch (Exception ex)
                 {
                     sqlConnection.Close();
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                     return orderKey;
                 }
             }
@@ -291,7 +291,7 @@ namespace Plugins
                 catch (Exception ex)
                 {
                     sqlConnection.Close();
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                     return order_ids;
                 }
             }
@@ -334,7 +334,7 @@ namespace Plugins
                 catch(Exception ex)
                 {
                     sqlConnection.Close();
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                     return "";
                 }
             }
@@ -374,7 +374,7 @@ namespace Plugins
                 catch (Exception ex)
                 {
                     sqlConnection.Close();
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                     return "";
                 }
             }
@@ -411,7 +411,7 @@ namespace Plugins
                 catch (Exception ex)
                 {
                     sqlConnection.Close();
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                     return "";
                 }
             }
