@@ -348,9 +348,7 @@ namespace Plugins
 							if (db_controls.orderkontrol(item.id) == "")
 							{
 								string paysWith = item.paysWith;
-								bool strVarmi = String.IsNullOrEmpty(paysWith);
-
-								if (strVarmi)
+								if (String.IsNullOrEmpty(paysWith))
 									paysWith = "";
 
 								int orderkayit = 0;
@@ -420,14 +418,13 @@ namespace Plugins
 
 										foreach (var item3 in item2.sideDishes)
 										{
-											int sidedish_id = db_controls.orderproductsidedishekle(orderkayit, product_id, item3.name, item3.count, item3.price);
+											db_controls.orderproductsidedishekle(orderkayit, product_id, item3.name, item3.count, item3.price);
 										}
 									}
 
 									foreach (var item2 in item.discounts)
 									{
-										int discount_id = 0;
-										discount_id = db_controls.orderdiscountekle(orderkayit, item2.name, item2.count, item2.price);
+										db_controls.orderdiscountekle(orderkayit, item2.name, item2.count, item2.price);
 									}
 								}
 							}
@@ -742,11 +739,10 @@ namespace Plugins
 									db_controls.logging("mutation m {addCalculationToTicket(terminalId:\"" + terminal_id + "\",calculationName:\"" + samba_tip.Text + "\",amount:" + siparisler.deliveryCosts.ToString() + "){id}}");
 								client_fee.Headers.Add("Authorization", "Bearer " + access_token);
 								client_fee.Headers[HttpRequestHeader.ContentType] = "application/json";
-								var sonuc_fee = client_fee.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								client_fee.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 								#endregion
 
 								#region add products
-								int i = 0;
 								foreach (var item in siparisler_urunler)
 								{
 
@@ -894,16 +890,12 @@ namespace Plugins
 
 										dynamic data_tiket = json_tiket["data"];
 										dynamic data_ticket = data_tiket["addOrderToTerminalTicket"]["orders"];
-
-										i = i + 1;
 									}
 									catch (Exception urunekleme_hatasi)
 									{
 										Console.WriteLine(urunekleme_hatasi.Message);
 									}
 									#endregion
-
-									i = i + 1;
 
 								}
 								#endregion
@@ -971,7 +963,7 @@ namespace Plugins
 											db_controls.logging("mutation m {updateProductPrice(name:\"" + indirimbasa + "\"" + ",price:" + fiyat_ticket + ",notifyClients:true,portion:\"" + default_portion + "\"){id}}");
 										client3.Headers.Add("Authorization", "Bearer " + access_token);
 										client3.Headers[HttpRequestHeader.ContentType] = "application/json";
-										var urun3 = client3.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+										client3.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 										#endregion
 
 										#region add to ticket
@@ -1064,7 +1056,7 @@ namespace Plugins
 									db_controls.logging("mutation m {updateTerminalTicket(terminalId:\"" + terminal_id + "\",note:\"" + remarktemp_tiket_remark + "\"" + "," + states + "," + tags + ")}");
 								client_ticket1.Headers.Add("Authorization", "Bearer " + access_token);
 								client_ticket1.Headers[HttpRequestHeader.ContentType] = "application/json";
-								var ticket_state1 = client_ticket1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								client_ticket1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 
 								#endregion
 
@@ -1079,7 +1071,7 @@ namespace Plugins
 									db_controls.logging("mutation m {changeEntityOfTerminalTicket (terminalId:\"" + terminal_id + "\",type:\"" + samba_entity.Text + "\",name:\"" + sonuc + "\"){uid}}");
 								client_ent2.Headers.Add("Authorization", "Bearer " + access_token);
 								client_ent2.Headers[HttpRequestHeader.ContentType] = "application/json";
-								var ent2 = client_ent2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+								client_ent2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 								#endregion
 
 								#region add payment
@@ -1099,7 +1091,7 @@ namespace Plugins
 										db_controls.logging("mutation m {payTerminalTicket(terminalId:\"" + terminal_id + "\", paymentTypeName:\"" + samba_payment.Text + "\",  description: \"" + samba_payment.Text + "\",    executePaymentProcessors: true, amount :" + toplamfiyat_payment + ")}");
 									client_payment.Headers.Add("Authorization", "Bearer " + access_token);
 									client_payment.Headers[HttpRequestHeader.ContentType] = "application/json";
-									var sonuc_payment = client_payment.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+									client_payment.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 								}
 
 								#endregion
@@ -1254,7 +1246,7 @@ namespace Plugins
 										// The TicketStates column holds a JSON list. Each entry's
 										// SN is compared with the configured state name and its S
 										// with the configured state values.
-										var Jsonstate = JsonConvert.DeserializeObject<List<ticket_state>>(reader["TicketStates"].ToString());
+										var Jsonstate = JsonConvert.DeserializeObject<List<ticket_state>>(gelenstate);
 										foreach (var degiskenler in Jsonstate)
 										{
 											#region state In Delivery
@@ -1432,7 +1424,7 @@ namespace Plugins
 				};
 				client1.Headers.Add("Authorization", "Bearer " + access_token);
 				client1.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var urun1 = client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values1));
+				client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values1));
 				#endregion
 
 				#region check_product
@@ -1453,7 +1445,7 @@ namespace Plugins
 				return check != null && check.Type != JTokenType.Null;
 				#endregion 
 			}
-			catch (Exception ex1)
+			catch
 			{
 				return false;
 			}
@@ -1497,7 +1489,7 @@ namespace Plugins
 				};
 				client1.Headers.Add("Authorization", "Bearer " + access_token);
 				client1.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var urun1 = client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values1));
+				client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values1));
 
 				JObject json = JObject.Parse(sonuc);
 				dynamic data = json["data"];
@@ -1556,7 +1548,7 @@ namespace Plugins
 
 				client.Headers.Add("Authorization", "Bearer " + access_token);
 				client.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var sonuc = client.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+				client.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 			}
 			catch (Exception ex)
 			{
@@ -1603,7 +1595,7 @@ namespace Plugins
 
 				client.Headers.Add("Authorization", "Bearer " + access_token);
 				client.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var sonuc = client.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
+				client.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values));
 
 				WebClient client1 = new WebClient();
 				client1.Encoding = System.Text.Encoding.UTF8;
@@ -1614,7 +1606,7 @@ namespace Plugins
 
 				client1.Headers.Add("Authorization", "Bearer " + access_token);
 				client1.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var sonuc1 = client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values1));
+				client1.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values1));
 
 				WebClient client2 = new WebClient();
 				client2.Encoding = System.Text.Encoding.UTF8;
@@ -1625,7 +1617,7 @@ namespace Plugins
 
 				client2.Headers.Add("Authorization", "Bearer " + access_token);
 				client2.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var sonuc2 = client2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values2));
+				client2.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values2));
 
 				WebClient client3 = new WebClient();
 				client3.Encoding = System.Text.Encoding.UTF8;
@@ -1636,7 +1628,7 @@ namespace Plugins
 
 				client3.Headers.Add("Authorization", "Bearer " + access_token);
 				client3.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var sonuc3 = client3.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values3));
+				client3.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values3));
 
 				WebClient client4 = new WebClient();
 				client4.Encoding = System.Text.Encoding.UTF8;
@@ -1647,7 +1639,7 @@ namespace Plugins
 
 				client4.Headers.Add("Authorization", "Bearer " + access_token);
 				client4.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var sonuc4 = client4.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values4));
+				client4.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values4));
 
 				WebClient client5 = new WebClient();
 				client5.Encoding = System.Text.Encoding.UTF8;
@@ -1658,7 +1650,7 @@ namespace Plugins
 
 				client5.Headers.Add("Authorization", "Bearer " + access_token);
 				client5.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var sonu5 = client5.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values5));
+				client5.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(values5));
 
 				/////// clean
 				client.Dispose();
@@ -1907,8 +1899,7 @@ namespace Plugins
 			// The token response is decoded as ASCII before it is parsed as JSON.
 			string result = System.Text.Encoding.ASCII.GetString(response);
 			JObject json = JObject.Parse(result);
-			JToken arabulucu_16 = json.GetValue("access_token");
-			access_token = arabulucu_16.ToString();
+			access_token = json.GetValue("access_token").ToString();
 			// A non-empty token turns the SambaPOS settings border green and sets samba_baglanti,
 			// which sonkontrol uses to decide whether the timer starts.
 			if (access_token != "")
@@ -2033,8 +2024,7 @@ namespace Plugins
 				Byte[] response = client.UploadValues(sbmesajsunucu, postData);
 				string result = System.Text.Encoding.ASCII.GetString(response);
 				JObject json = JObject.Parse(result);
-				JToken arabulucu_16 = json.GetValue("access_token");
-				access_token = arabulucu_16.ToString();
+				access_token = json.GetValue("access_token").ToString();
 				if (access_token != "")
 				{
 					samba_baglanti = 1;
@@ -2273,10 +2263,8 @@ namespace Plugins
 				db_controls.dbbosalt();
 				JObject json = JObject.Parse(donus);
 				dynamic catlist = json["categories"];
-				int i = 0;
 				foreach (JObject content in catlist)
 				{
-					i = i + 1;
 					String catname = content.GetValue("name").ToString();
 					dynamic items_all = content.GetValue("items");
 					foreach (JObject content2 in items_all)
@@ -2322,7 +2310,6 @@ namespace Plugins
 										foreach (JObject content3 in sizes)
 										{
 
-											int i3 = Convert.ToInt32(content2.GetValue("id"));
 											string i3_name = content3.GetValue("name").ToString();
 											// A size price is a surcharge on the base price. For
 											// example, base 8.50 plus size 2.00 gives a portion at

@@ -163,7 +163,6 @@ namespace Plugins
                 {
                     sqlConnection.Open();
 
-                    int counter = 0;
                     using (SqlCommand command = new SqlCommand(sql, sqlConnection))
                     {
                         SqlDataReader query = command.ExecuteReader();
@@ -199,7 +198,6 @@ namespace Plugins
                 {
                     sqlConnection.Open();
 
-                    int counter = 0;
                     using (SqlCommand command = new SqlCommand(sql, sqlConnection))
                     {
                         command.Parameters.AddWithValue("@samba_ticket_id", (object)samba_ticket_id ?? DBNull.Value);
@@ -235,7 +233,6 @@ namespace Plugins
                 {
                     sqlConnection.Open();
 
-                    int counter = 0;
                     using (SqlCommand command = new SqlCommand(sql, sqlConnection))
                     {
                         command.Parameters.AddWithValue("@samba_ticket_id", (object)samba_ticket_id ?? DBNull.Value);
@@ -274,7 +271,6 @@ namespace Plugins
                 {
                     sqlConnection.Open();
 
-                    int counter = 0;
                     using (SqlCommand command = new SqlCommand(sql, sqlConnection))
                     {
                         SqlDataReader query = command.ExecuteReader();
@@ -400,7 +396,6 @@ namespace Plugins
                 try
                 {
                     sqlConnection.Open();
-                    int counter = 0;
                     using (SqlCommand command = new SqlCommand(sql, sqlConnection))
                     {
                         command.Parameters.Add(name);
@@ -791,7 +786,7 @@ namespace Plugins
             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
             // Any HTTP or network error raises a WebException to the caller, because this method
             // has no catch.
-            var response = wc.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(payload));
+            wc.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(payload));
         }
 
         // POST TICKET REFRESH
@@ -837,7 +832,7 @@ namespace Plugins
                                 };
             wc.Headers.Add("Authorization", "Bearer " + token);
             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-            var response = wc.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(payload));
+            wc.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(payload));
         }
 
          // CLOSE TERMINAL TICKET
@@ -853,7 +848,7 @@ namespace Plugins
                                 };
             wc.Headers.Add("Authorization", "Bearer " + token);
             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-            var response = wc.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(payload));
+            wc.UploadString(Application.Current.Properties["mesaj_sunucu"].ToString() + "/api/graphql", JsonConvert.SerializeObject(payload));
         }
 
 
