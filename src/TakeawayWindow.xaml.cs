@@ -304,12 +304,12 @@ namespace Plugins
 				{
 					#region  FETCH NEW ORDERS
 
-					string credentials = takeaway_username.Text;
+					string username = takeaway_username.Text;
 					string password = takeaway_password.Text;
 
 					// Builds the Basic credentials from user:password, encoded as ISO-8859-1 and
 					// then Base64.
-					var combinedCredentials = Convert.ToBase64String(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(credentials + ":" + password));
+					var combinedCredentials = Convert.ToBase64String(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(username + ":" + password));
 
 					string api_url = "https://posapi.takeaway.com/1.0/orders/" + takeaway_restid.Text;
 					HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(api_url);
@@ -451,10 +451,9 @@ namespace Plugins
 
 						#region order_create
 						
-						List<int> samba_order_not_recorded = new List<int>();
 						// Each id is a row of in_takeaway_orders, and each one becomes a
 						// point-of-sale ticket in this loop.
-						samba_order_not_recorded = db_controls.order_aktarilmamis();
+						List<int> samba_order_not_recorded = db_controls.order_aktarilmamis();
 
 						foreach (int kayit_id in samba_order_not_recorded)
 						{
@@ -550,8 +549,7 @@ namespace Plugins
 									SqlDataReader reader = sql_sqlCommand.ExecuteReader();
 									while (reader.Read())
 									{
-										orders_products siparis_urun;
-										siparis_urun = new orders_products();
+										orders_products siparis_urun = new orders_products();
 										siparis_urun.id = Convert.ToInt64(reader["id"]);
 										siparis_urun.name = reader["name"].ToString();
 										siparis_urun.category = reader["category"].ToString();
@@ -597,12 +595,11 @@ namespace Plugins
 									SqlDataReader reader = sql_sqlCommand.ExecuteReader();
 									while (reader.Read())
 									{
-										orders_discounts siparis_indirimler;
-										siparis_indirimler = new orders_discounts();
-										siparis_indirimler.name = reader["name"].ToString();
-										siparis_indirimler.count = Convert.ToInt32(reader["count"]);
-										siparis_indirimler.price = reader["price"].ToString();
-										siparisler_indirimler.Add(siparis_indirimler);
+										orders_discounts siparis_indirim = new orders_discounts();
+										siparis_indirim.name = reader["name"].ToString();
+										siparis_indirim.count = Convert.ToInt32(reader["count"]);
+										siparis_indirim.price = reader["price"].ToString();
+										siparisler_indirimler.Add(siparis_indirim);
 									}
 									reader.Close();
 								}
@@ -850,8 +847,7 @@ namespace Plugins
 											// there are no side dishes, it is the only tag.
 											if (item.remark != "")
 											{
-												string remarktemp = "";
-												remarktemp = item.remark;
+												string remarktemp = item.remark;
 												remarktemp = remarktemp.Replace("\n", String.Empty);
 												remarktemp = remarktemp.Replace("\r", String.Empty);
 												remarktemp = remarktemp.Replace("\t", String.Empty);
@@ -910,8 +906,7 @@ namespace Plugins
 									// Trailing spaces are trimmed from the discount name. The trimmed
 									// name is used for the lookup, the price update and the ticket
 									// line.
-									string indirimbasa = item.name;
-									indirimbasa = indirimbasa.TrimEnd();
+									string indirimbasa = item.name.TrimEnd();
 
 									#region add to products table
 									if (urunvarmi(indirimbasa) == false)
@@ -1223,8 +1218,7 @@ namespace Plugins
 						#region other_state_update
 						#region check not transmitted orders
 
-						List<string> samba_order_not_transfered = new List<string>();
-						samba_order_not_transfered = db_controls.order_gonderilmemis();
+						List<string> samba_order_not_transfered = db_controls.order_gonderilmemis();
 						foreach (string sambadb_ticket_uid in samba_order_not_transfered)
 						{
 							refreshtoken();
@@ -1375,10 +1369,10 @@ namespace Plugins
 			var serializer = JsonSerializer.Create(null);
 
 			var stringWriter = new StringWriter();
-			using (var jsonTexTWriter = new JsonTextWriter(stringWriter))
+			using (var jsonTextWriter = new JsonTextWriter(stringWriter))
 			{
-				jsonTexTWriter.QuoteName = false;
-				serializer.Serialize(jsonTexTWriter, value);
+				jsonTextWriter.QuoteName = false;
+				serializer.Serialize(jsonTextWriter, value);
 				var result = stringWriter.ToString();
 				// Drops the first and last character of the serialized text, so an object that
 				// serializes to {a:1,b:"x"} comes back as a:1,b:"x". That inner text can then be
@@ -2271,8 +2265,8 @@ namespace Plugins
 					{
 						if (content2.Count > 0)
 						{
-							int i2 = Convert.ToInt32(content2.GetValue("id"));
-							String i2_name = content2.GetValue("name").ToString();
+							int item_id = Convert.ToInt32(content2.GetValue("id"));
+							String item_name = content2.GetValue("name").ToString();
 							String price = content2.GetValue("price").ToString();
 							price = price.Replace(",", ".");
 							dynamic sizes = content2.GetValue("sizes");
@@ -2290,7 +2284,7 @@ namespace Plugins
 										WebClient client1 = new WebClient();
 										var values = new Dictionary<string, string>
 										{
-											{ "query", "mutation m {addProduct (name:\"" + GraphQLText(i2_name) + "\",groupCode:\"" + GraphQLText(catname) + "\",portions:[{name:\"" + default_portion + "\",price:" + GraphQLNumber(price) + ",multiplier: 1}]){id,portions{id}}}"},
+											{ "query", "mutation m {addProduct (name:\"" + GraphQLText(item_name) + "\",groupCode:\"" + GraphQLText(catname) + "\",portions:[{name:\"" + default_portion + "\",price:" + GraphQLNumber(price) + ",multiplier: 1}]){id,portions{id}}}"},
 										};
 										client1.Headers.Add("Authorization", "Bearer " + access_token);
 										client1.Headers[HttpRequestHeader.ContentType] = "application/json";
@@ -2298,7 +2292,7 @@ namespace Plugins
 										JObject json_tiket1 = JObject.Parse(urun);
 										dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
 										int product_id = data_tiket1.GetValue("id");
-										db_controls.urunekle(i2, product_id, i2_name, price);
+										db_controls.urunekle(item_id, product_id, item_name, price);
 										db_controls.postrefresh(access_token);
 										#endregion
 									}
@@ -2310,7 +2304,7 @@ namespace Plugins
 										foreach (JObject content3 in sizes)
 										{
 
-											string i3_name = content3.GetValue("name").ToString();
+											string size_name = content3.GetValue("name").ToString();
 											// A size price is a surcharge on the base price. For
 											// example, base 8.50 plus size 2.00 gives a portion at
 											// 10.50, with ',' replaced by '.' afterwards.
@@ -2320,18 +2314,18 @@ namespace Plugins
 											// the product gets one portion per size.
 											if (portionsay == 0)
 											{
-												portions = portions + "{name:\"" + GraphQLText(i3_name) + "\",price:" + fiyat + ",multiplier: 1}";
+												portions = portions + "{name:\"" + GraphQLText(size_name) + "\",price:" + fiyat + ",multiplier: 1}";
 											}
 											else
 											{
-												portions = portions + ",{name:\"" + GraphQLText(i3_name) + "\",price:" + fiyat + ",multiplier: 1}";
+												portions = portions + ",{name:\"" + GraphQLText(size_name) + "\",price:" + fiyat + ",multiplier: 1}";
 											}
 											portionsay++;
 										}
 										WebClient client1 = new WebClient();
 										var values = new Dictionary<string, string>
 											{
-												{ "query", "mutation m {addProduct (name:\"" + GraphQLText(i2_name) + "\",groupCode:\"" + GraphQLText(catname) + "\",portions:[" + portions + "]){id,portions{id}}}"},
+												{ "query", "mutation m {addProduct (name:\"" + GraphQLText(item_name) + "\",groupCode:\"" + GraphQLText(catname) + "\",portions:[" + portions + "]){id,portions{id}}}"},
 											};
 										client1.Headers.Add("Authorization", "Bearer " + access_token);
 										client1.Headers[HttpRequestHeader.ContentType] = "application/json";
@@ -2339,7 +2333,7 @@ namespace Plugins
 										JObject json_tiket1 = JObject.Parse(urun);
 										dynamic data_tiket1 = json_tiket1["data"]["addProduct"];
 										int product_id = data_tiket1.GetValue("id");
-										db_controls.urunekle(i2, product_id, i2_name, price);
+										db_controls.urunekle(item_id, product_id, item_name, price);
 										db_controls.postrefresh(access_token);
 										#endregion
 
@@ -2349,7 +2343,7 @@ namespace Plugins
 								{
 
 									int product_id = Convert.ToInt32(sambaurunkontrol);
-									db_controls.urunekle(i2, product_id, i2_name, price);
+									db_controls.urunekle(item_id, product_id, item_name, price);
 
 								}
 							}

@@ -152,7 +152,7 @@ namespace Plugins
         // NOT ORDERED OR RECORDED (List)
         public List<int> order_aktarilmamis()
         {
-            List<int> samba_ticket_ids = new List<int>();
+            List<int> order_ids = new List<int>();
             string connectionstring = Application.Current.Properties["connection_string"].ToString();
             // Orders still waiting to be written to the till are those whose recorded flag was
             // never set. The table creates the column as NULL, so a new order always starts here.
@@ -170,7 +170,7 @@ namespace Plugins
                         {
                             // The ids are the identity ids of in_takeaway_orders. An error returns
                             // whatever was read up to that point, which may be a partial list.
-                            samba_ticket_ids.Add(query.GetInt32(0));
+                            order_ids.Add(query.GetInt32(0));
                         }
                         query.Close();
                     }
@@ -180,10 +180,10 @@ namespace Plugins
                 {
                     sqlConnection.Close();
                     Console.WriteLine(ex.Message);
-                    return samba_ticket_ids;
+                    return order_ids;
                 }
             }
-            return samba_ticket_ids;
+            return order_ids;
         }
 
         // ORDER ID (String)
@@ -260,7 +260,7 @@ namespace Plugins
         // NOT DELIVERED (List)
         public List<string> order_gonderilmemis()
         {
-            List<string> order_ids = new List<string>();
+            List<string> samba_ticket_ids = new List<string>();
             string connectionstring = Application.Current.Properties["connection_string"].ToString();
             // An order is ready to send once recorded is 1 and delivered has not been set yet. The
             // values returned are till ticket ids, not online order ids.
@@ -278,7 +278,7 @@ namespace Plugins
                         {
                             // samba_ticket_id is nvarchar, and a NULL value would throw here and
                             // end the list early.
-                            order_ids.Add(query.GetString(0));
+                            samba_ticket_ids.Add(query.GetString(0));
                         }
                         query.Close();
                     }
@@ -288,10 +288,10 @@ namespace Plugins
                 {
                     sqlConnection.Close();
                     Console.WriteLine(ex.Message);
-                    return order_ids;
+                    return samba_ticket_ids;
                 }
             }
-            return order_ids;
+            return samba_ticket_ids;
         }
 
         // ORDER CONTROL
