@@ -1356,9 +1356,6 @@ namespace Plugins
 				{
 					timer.IsEnabled = true;
 				}
-				// The timer is switched back on only on the poll path. The finally block above
-				// already does the same thing.
-				timer.IsEnabled = true;
 			#endregion
 			}
 
